@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+
+using Common.Utils;
+
+using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
+
+using Maps.LoggingService;
+
+using Metadata;
+
+using Plugin.SEM.Autofunctions.SEM_Autofunctions;
+using Plugin.SEM.Datastructures;
+using Plugin.SEM.Datastructures.DataStructures;
+using Plugin.SEM.Interfaces;
+using Plugin.SEM.Interfaces.Enums;
+
+namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
+{
+    public class AlignEnergiesJobParameters : SemTileLayerJobParameters
+    {
+        public AlignEnergiesJobParameters(AligningType aligningType, Tileset tileset) : base(tileset.Guid, DefaultJobPermissions, DefaultJobPermissions)
+        {
+            this.DisplayName = "Align Energies Job";
+            this.AligningType = aligningType;
+            this.CurrentPhysicalPlane = -1;
+            Tileset = tileset;
+        }
+
+        public AligningType AligningType { get; private set; }
+
+        public IList<IAutofunctionDefinition> Autofunctions { get; set; }
+
+        public int CurrentPhysicalPlane { get; set; }
+
+        public Tileset Tileset { get; }
+    }
+}
