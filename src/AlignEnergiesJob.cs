@@ -1,10 +1,6 @@
-using Rendario.Applications.Perseus.Plugin.SEM.Interoperability;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 using Maps.LoggingService;
-using Maps.Plugins.DataTypes.JobStructures;
 using Maps.Plugins.Interfaces;
-using Microscopes.RendarioImaging;
-using Plugin.SEM.DataStructures;
 using Plugin.SEM.Infrastructure;
 using Plugin.SEM.Interfaces;
 using System;
@@ -61,7 +57,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
                 return;
             }
 
-            currentActiveEnergyAligning.Stop(StopType.Plugin);
+            currentActiveEnergyAligning.Stop(StopType.Abort);
             currentActiveEnergyAligning = null;
         }
 

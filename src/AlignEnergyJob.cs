@@ -1,11 +1,9 @@
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 using Maps.LoggingService;
-using Maps.Plugin.SEM.API.Injectables;
 using Maps.Plugins.DataTypes;
-using Maps.Plugins.DataTypes.Utilities;
+using Plugin.SEM.Interfaces.Enums;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services.JobEstimationStatisticsService;
-using Plugin.SEM.DataStructures;
 using Plugin.SEM.Infrastructure;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;
@@ -257,7 +255,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
         private bool IsFirstTileInitialTileSpiralOut()
         {
-            var tileAOrder = TileAcquisitionOrderCalculator.OrderTiles(tileset.TilesetParameters.Nx, tileset.TilesetParameters.Ny, TileAcquisitionOrder.SpiralOut);
+            var tileAOrder = new TileOrdering.TileOrderCalculator().OrderTiles(tileset.TilesetParameters.Nx, tileset.TilesetParameters.Ny, AcquisitionOrder.SpiralOutward);
 
             return tileset.Tiles.First().Index.X == tileAOrder.First().X && tileset.Tiles.First().Index.Y == tileAOrder.First().Y;
         }
@@ -316,7 +314,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
         protected override void OnAbort()
         {
             base.OnAbort();
-            focusJob?.Stop(StopType.Plugin);
+            focusJob?.Stop(StopType.Abort);
         }
 
         private void SetQuadDetectors()

@@ -1,16 +1,11 @@
 using System.Collections.Generic;
 
-using Common.Utils;
 
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 
 using Maps.LoggingService;
 
-using Metadata;
 
-using Plugin.SEM.Autofunctions.SEM_Autofunctions;
-using Plugin.SEM.Datastructures;
-using Plugin.SEM.Datastructures.DataStructures;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.Enums;
 

@@ -6,7 +6,6 @@ using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 using Rendario.Common.Metadata;
 using Rendario.Imaging;
 using Maps.LoggingService;
-using Plugin.SEM.DebrisRecognition;
 using Plugin.SEM.Infrastructure;
 using Plugin.SEM.Interfaces.DataStructures;
 

@@ -2,7 +2,6 @@ using System;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 using Maps.LoggingService;
 using Maps.Plugins.Interfaces;
-using Plugin.SEM.Datastructures.DataStructures;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 using Rendario.Common.Metadata;
 
-using Plugin.SEM.DebrisRecognition;
 // ReSharper disable InconsistentNaming
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.MEA

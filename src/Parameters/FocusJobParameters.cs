@@ -5,7 +5,6 @@ using Rendario.Common.Metadata;
 
 using Maps.Plugins.DataTypes;
 
-using Plugin.SEM.Datastructures.Parameters;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 {

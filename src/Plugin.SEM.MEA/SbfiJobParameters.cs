@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Applications.Perseus.Plugin.SEM.Interoperability;
 using Maps.Plugins.Data;
 using Maps.Plugins.Data.Job;
 using Maps.Plugins.Interfaces;

@@ -1,18 +1,13 @@
 using System;
 using System.Collections.Generic;
 
-using Common.Metadata.Quantities;
-using Common.Utils;
 
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 
 using Maps.LoggingService;
 using Maps.Plugins.DataTypes;
 
-using Metadata;
 
-using Plugin.SEM.Datastructures;
-using Plugin.SEM.Datastructures.DataStructures;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;
 using Plugin.SEM.Interfaces.Enums;

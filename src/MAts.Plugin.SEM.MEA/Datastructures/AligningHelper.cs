@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Rendario.Applications.Perseus.Plugin.SEM.Autofunctions;
 using Rendario.Common.Metadata;
 using Maps.Common.PerseusBase;
 using Maps.Plugin.SEM.API;
@@ -11,14 +10,7 @@ using Plugin.SEM.Interfaces.DataStructures;
 using Plugin.SEM.Interfaces.Enums;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 using Maps.Common;
-using Maps.Plugin.SEM.API.Impl;
-using MAts.Data.SEMAutofunctions;
-using MAts.Plugin.SEM.MEA.DataHandlers;
-using MAts.Plugin.SEM.MEA.JobsParameters;
-using Maps.FileSystemManager;
 using Rendario.Applications.Perseus.Plugin.SEM.Interfaces;
-using Rendario.Applications.Perseus.Plugin.SEM.Infrastructure;
-using sam = Rendario.Applications.Perseus.Plugin.SEM.Autofunctions;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA;
 using Maps.Plugins.Interfaces;
 

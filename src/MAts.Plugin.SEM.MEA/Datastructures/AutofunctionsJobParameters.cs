@@ -6,7 +6,6 @@ using Plugin.SEM.Interfaces.DataStructures;
 using Maps.Plugin.SEM.API;
 using Maps.Plugins.DataTypes;
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Applications.Perseus.Plugin.SEM.MEA.Aligning.Interfaces;
 using Maps.Plugins.Interfaces;
 using Plugin.SEM.Interfaces.Enums;
 

@@ -1,4 +1,3 @@
-using Rendario.Applications.Perseus.Plugin.SEM.Interfaces.Json;
 using Newtonsoft.Json;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs

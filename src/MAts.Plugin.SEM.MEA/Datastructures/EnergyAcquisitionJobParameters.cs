@@ -6,12 +6,10 @@ using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;
 using Plugin.SEM.Interfaces.DataStructures.EarlyTermination;
 using Maps.Plugin.SEM.API;
-using Maps.Plugin.SEM.API.Impl;
 using Rendario.Applications.Perseus.Base.Types;
 using System.Collections.ObjectModel;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.DataTypes;
-using Maps.Plugin.SEM.API.Interfaces;
 using Plugin.SEM.Interfaces.Enums;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs.Acquisition;
 

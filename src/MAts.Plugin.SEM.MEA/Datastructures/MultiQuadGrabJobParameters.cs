@@ -1,8 +1,6 @@
-using Rendario.Applications.Perseus.Plugin.SEM.MEA.Focus;
 using Rendario.Common.Metadata;
 using Maps.Plugins.Interfaces;
 using Plugin.SEM.Interfaces;
-using Maps.Plugin.SEM.API.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;
 using Plugin.SEM.Interfaces.Enums;
 using System;

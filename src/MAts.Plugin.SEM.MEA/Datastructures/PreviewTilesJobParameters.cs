@@ -2,10 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using Rendario.Common.Metadata;
 using Maps.Common.PerseusBase;
-using Maps.Plugins.Data.DataStructures;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;
-using Rendario.Applications.Perseus.Plugin.SEM.MEA.Aligning.Interfaces;
 using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
 

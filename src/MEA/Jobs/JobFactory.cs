@@ -2,12 +2,10 @@ using System.Linq;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs.JobsParameters;
 using System.Collections.Concurrent;
-using Rendario.Types;
 using Maps.Plugins.Interfaces.Services;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.Enums;
 using Maps.Plugins.Interfaces;
-using Rendario.Applications.Perseus.Plugin.SEM.MEA.Plugin.SEM.Datastructures;
 
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.MEA

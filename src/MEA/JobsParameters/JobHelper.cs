@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs.JobsParameters;
-using Rendario.Types;
 using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DialogService;

@@ -1,6 +1,7 @@
 namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 {
     using Rendario.Applications.Perseus.Base.Types;
+    using Rendario.Common.Quantities;
     using global::Plugin.SEM.Interfaces;
 
     /// <summary>This is a limited copy of the SemJobParameters used for transfering focus information to maps</summary>

@@ -1,5 +1,3 @@
-using Rendario.Applications.Perseus.Plugin.SEM.Autofunctions.BeamTilt;
-using Rendario.Applications.Perseus.Plugin.SEM.MEA.Datastructures;
 using Plugin.SEM.Infrastructure;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;
@@ -99,7 +97,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
             this.Tiles = new ReadOnlyCollection<Tile>(this.tiles);
             this.CenterPosition = new AcquisitionPosition();
             this.OtherSettings = new OtherSettings();
-            IEarlyTerminationConditionFactory f = new EarlyTerminationConditionFactory();
+            IEarlyTerminationConditionFactory f = new EarlyTermination.EarlyTerminationConditionFactory();
             this.EarlyTerminationSettings = new EarlyTerminationSettings(f);
             this.LongTermCorrection = new BeamShiftXYCorrection(0d, 0d);
             this.LastOverviewCorrection = new BeamShiftXYCorrection(0d, 0d);
@@ -110,7 +108,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
         /// <summary>
         /// Creates tiling overview where <see cref="queuedTiles"/> are positioned symmetrically relative to the current center (<see cref="Tileset.CenterPosition"/>).<br />
         /// </summary>        
-        public void CreateTilesBasedOnCenter(List<System.Windows.Point> queuedTiles , Maps.Plugins.DataTypes.TileAcquisitionOrder order)
+        public void CreateTilesBasedOnCenter(List<System.Windows.Point> queuedTiles , AcquisitionOrder order)
         {
             double hfv = this.ScanSetForSingleTile.HFV;
             double vfv = this.ScanSetForSingleTile.VFV;
@@ -124,13 +122,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
             double cos = Math.Cos(cs);
             double sin = Math.Sin(cs);
 
-            var indices = Maps.Plugins.DataTypes.Utilities.TileAcquisitionOrderCalculator.OrderTiles(nx, ny, order);
+            var indices = new TileOrdering.TileOrderCalculator().OrderTiles(nx, ny, order);
 
             // here we assume that Order of the tiles iteration loops is according to x and then y in global coordinate frame. this is important for
             // the same order of tiles in xml., tiles w.r.t indices should be created according to the given Order that defines the whole acquisition sequence.
             foreach(var index in indices)
             {
-                this.CreateAndAddTileIfEnqueued(hfv, vfv, queuedTiles, centerofFirstTileX, centerofFirstTileY, cos, sin, index.Y, index.X);
+                this.CreateAndAddTileIfEnqueued(hfv, vfv, queuedTiles, centerofFirstTileX, centerofFirstTileY, cos, sin, (int)index.Y, (int)index.X);
             }
         }
 

@@ -1,21 +1,11 @@
 using Rendario.Common.Quantities;
-using Rendario.Applications.Perseus.Plugin.SEM.API.Jobs;
-using Rendario.Applications.Perseus.Plugin.SEM.Autofunctions;
-using Rendario.Applications.Perseus.Plugin.SEM.Infrastructure;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 using Rendario.Imaging;
 using Maps.LoggingService;
-using maps_SEMTemplates;
-using Plugin.SEM.Datastructures.Enums;
 using Plugin.SEM.Infrastructure;
-using Plugin.SEM.Infrastructure.Jobs;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;
 using Plugin.SEM.Interfaces.Enums;
-using Plugin.SEM.Interfaces.ImagingProcessing;
-using Plugin.SEM.Interfaces.JobsOnTileLayer;
-using Plugin.SEM.Infrastructure.Job;
-using Plugin.SEM.Interfaces.Pair_Magnification;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -92,7 +82,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
                 return;
             }
 
-            currentActiveAutofuncion.Stop(StopType.Aborted);
+            currentActiveAutofuncion.Stop(StopType.Abort);
             currentActiveAutofuncion = null;
         }
 

@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
-using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs.Acquisition.Scheduler;
 using Maps.Common.PerseusBase;
 using Maps.LoggingService;
-using Rendario.Applications.Perseus.Plugin.Base;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Common.Metadata;

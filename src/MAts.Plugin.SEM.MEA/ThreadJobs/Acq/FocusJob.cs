@@ -5,13 +5,10 @@ using Maps.LoggingService;
 using Rendario.Applications.SAL;
 using Maps.Plugin.SEM.API;
 using Plugin.SEM.Interfaces;
-using Plugin.SEM.Autofunctions.Focus;
 using Position = Rendario.Applications.Perseus.Base.Types.Position;
 using Length = Rendario.Common.Quantities.Length;
-using Rendario.Applications.Perseus.Plugin.SEM.Autofunctions;
 using Maps.Plugins.Interfaces.Services.JobEstimationStatisticsService;
 using Maps.Common;
-using Maps.Common.Extensions;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 

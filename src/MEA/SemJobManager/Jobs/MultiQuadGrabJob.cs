@@ -17,8 +17,6 @@ using Maps.LoggingService;
 using Common.SimpleImageProcessing;
 using Maps.Plugin.SEM.API;
 using Maps.Common.Services;
-using Maps.Plugin.SEM.API.Injectables;
-using Maps.Plugin.SEM.API.Types;
 using Maps.UsageTracking;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Helpers;
 

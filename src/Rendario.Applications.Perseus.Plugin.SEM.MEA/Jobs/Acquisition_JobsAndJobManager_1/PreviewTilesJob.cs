@@ -1,10 +1,8 @@
 using Rendario.Applications.Perseus.Base;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs.JobsParameters;
-using Rendario.Applications.Perseus.Types;
 using Rendario.Common.Quantities;
 using Rendario.Imaging;
 using Maps.LoggingService;
-using Plugin.SEM.Datastructures;
 using Plugin.SEM.Infrastructure;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;

@@ -8,7 +8,6 @@ using Plugin.SEM.Autofunctions;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;
 using Plugin.SEM.Infrastructure;
-using Plugin.SEM.Datastructures.Enums;
 using System;
 using System.IO;
 using System.Linq;

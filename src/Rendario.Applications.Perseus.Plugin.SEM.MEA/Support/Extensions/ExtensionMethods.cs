@@ -2,17 +2,12 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
-using Rendario.Applications.Perseus.Plugin.SEM.Base.Jobs;
-using Rendario.Applications.Perseus.Plugin.SEM.MEA.Extensions;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 using Rendario.Applications.SAL;
 using Rendario.Common;
 using Rendario.Common.Metadata;
+using Rendario.Common.Quantities;
 using Rendario.Imaging;
-using Rendario.Types;
-using Maps.Common.Extensions;
-using Plugin.SEM.Infrastructure.Extensions;
-using Plugin.SEM.Infrastructure.Jobs;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;
 using Plugin.SEM.Interfaces.Enums;
@@ -118,7 +113,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
         }
 
-        public static AqSetting ToAQSettings(this ISemAcquisitionParameters aqParams, Length vfw = null)
+        public static AqSetting ToAQSettings(this ISemAcquisitionParameters aqParams, Length? vfw = null)
         {
             var aqSetting = AqSetting.CreateAndFillMissing(aqParams.Hfw.RawValue, vfw?.RawValue ?? 0,
                                                            aqParams.ScanResolution.Width, aqParams.ScanResolution.Height,

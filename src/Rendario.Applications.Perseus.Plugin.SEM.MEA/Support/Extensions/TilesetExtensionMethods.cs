@@ -3,18 +3,10 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
-using Rendario.Applications.Perseus.Plugin.SEM.Base.Interfaces;
-using Rendario.Applications.Perseus.Plugin.SEM.Base.Jobs;
-using Rendario.Applications.Perseus.Plugin.SEM.MEA.Annotations;
-using Rendario.Applications.Perseus.Plugin.SEM.MEA.Extensions;
 using Rendario.Applications.SAL;
 using Rendario.Common;
 using Rendario.Common.Metadata;
-using Rendario.Types;
-using Maps.Common.Extensions;
 using Maps.Plugins.Interfaces;
-using Plugin.SEM.Infrastructure.Extensions;
-using Plugin.SEM.Infrastructure.Jobs;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;
 using Plugin.SEM.Interfaces.Enums;
@@ -162,7 +154,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
             var editedTiles                         = new List<Point>() { new Point(0, 0) }; // We add just one tile for now ;
 
-            ts.CreateTilesBasedOnCenter(editedTiles, TileAcquisitionOrder.LeftToRightTopToBottom);
+            ts.CreateTilesBasedOnCenter(editedTiles, AcquisitionOrder.Raster);
 
             var otherSettings                       = new OtherSettings()
                                                           {

@@ -72,7 +72,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
                         "No tilesets are selected for acquisition. Do you want to continue with cutting only job?", MessageDialog.ButtonPreset.YesNo, MessageDialog.DialogIcon.Warning) ==
                         MessageDialog.Result.No)
                 {
-                    Stop(StopType.Requested);
+                    Stop(StopType.Stop);
                 }
             }
 
@@ -452,7 +452,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
             {
                 CuttingSettings = pars.CuttingParameters,
                 Tilesets = SemJobHelper.CreateTilesetsForDebris(),
-                BeamType = (Rendario.Common.Metadata.BeamType)BeamType.Electron,
+                BeamType = Rendario.Common.Metadata.BeamType.Electron,
                 QuadIndex = 1,
             };
 

@@ -5,7 +5,6 @@ using System.Configuration;
 using System.Drawing;
 
 using Rendario.Applications.SAL.Imaging;
-using Rendario.Types;
 using Maps.LoggingService;
 using Rendario.Imaging;
 using Common.SimpleImageProcessing;

@@ -1,21 +1,15 @@
 using System;
 using System.Linq;
-using Rendario.SharedObjects;
 using Plugin.SEM.Interfaces.DataStructures;
 using Plugin.SEM.Interfaces.Enums;
-using AutoFunctionLibrarySem.DriftCorrection;
 using Plugin.SEM.Autofunctions;
 using Plugin.SEM.Infrastructure;
-using Rendario.Applications.Perseus.Plugin.SEM.MEA.Utils;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs.Acquisition;
 using Rendario.Common.Metadata;
 using Rendario.Common.Quantities;
-using Rendario.Types;
 using Plugin.SEM.Interfaces;
 using Maps.Plugin.SEM.API;
-using Maps.Plugin.SEM.API.Injectables;
-using Maps.Plugin.SEM.API.Types;
 using Maps.Plugins.Interfaces;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
@@ -72,7 +66,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
         protected void ExecuteOneTimeAlignments(Tile tile, double progress, double progressAfterJob)
         {
-            ExecuteAlignments(tile, progress, progressAfterJob, oneTimeAlignmentsJob, AligningType.OneTime);
+            ExecuteAlignments(tile, progress, progressAfterJob, oneTimeAlignmentsJob, AligningType.Once);
         }
 
         protected void ExecuteTileAlignments(Tile tile, double progress, double progressAfterJob)
@@ -105,8 +99,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
             foreach (var exAq in SemApi.Current.ExternalAutoFunctionsService.GetExternalAutoFunctions(pars.TileLayerGuid))
             {
-                if ((aligningType == AligningType.OneTime && exAq.AutoFunctionFrequency == AutoFunctionFrequency.BeforeTileSet) ||
-                    aligningType == AligningType.TileBased && exAq.AutoFunctionFrequency == AutoFunctionFrequency.AfterTile)
+                if ((aligningType == AligningType.Once && exAq.AutoFunctionFrequency == AutoFunctionFrequency.BeforeTileSet) ||
+                    aligningType == AligningType.Local && exAq.AutoFunctionFrequency == AutoFunctionFrequency.AfterTile)
                 {
                     exAq.Execute(pars.TileLayerGuid);
                 }

@@ -1,11 +1,9 @@
 using System;
-using Rendario.Types;
 
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;
 using Plugin.SEM.Infrastructure;
 using Rendario.Imaging;
-using Rendario.Imaging.RawImage.Headers;
 using Maps.Plugin.SEM.API;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.MEA

@@ -1,4 +1,3 @@
-using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs.AligningEnergies.Interfaces;
 using Maps.Plugin.SEM.API;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;

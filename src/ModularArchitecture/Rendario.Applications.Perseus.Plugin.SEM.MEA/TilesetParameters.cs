@@ -1,0 +1,6 @@
+namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
+{
+    public class TilesetParameters
+    {
+    }
+}

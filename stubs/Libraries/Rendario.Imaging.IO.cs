@@ -1,0 +1,5 @@
+// Stand-in for the maker's libraries: Rendario.Imaging.IO
+namespace Rendario.Imaging.IO
+{
+    public class AdornedImageIO { }
+}

@@ -1,0 +1,5 @@
+// Stand-in for the microscope (SAL): Rendario.Applications.SAL.Scanning
+namespace Rendario.Applications.SAL.Scanning
+{
+    public enum ScanMode { }
+}

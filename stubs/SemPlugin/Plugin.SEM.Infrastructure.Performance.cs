@@ -1,0 +1,5 @@
+// Stand-in for the host SEM plug-in: Plugin.SEM.Infrastructure.Performance
+namespace Plugin.SEM.Infrastructure.Performance
+{
+    public class Profiler { }
+}
