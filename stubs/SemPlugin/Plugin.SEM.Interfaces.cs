@@ -1,7 +1,6 @@
 // Stand-in for the host SEM plug-in: Plugin.SEM.Interfaces
 namespace Plugin.SEM.Interfaces
 {
-    public interface ISemMicroscopeManager { }
     public interface ISemProjectHelper { }
     public interface ISemAcquisitionParameters { }
     public interface ISemTilelayerAcquisitionJobParameters { }
@@ -19,9 +18,7 @@ namespace Plugin.SEM.Interfaces
     public interface IFocusStackingData { }
     public enum FocusStrategy { }
     public interface IMapsInteroperability { }
-    public interface IAcquisitionManager { }
     public interface ITimeEstimator { }
-    public interface ISlicer { }
     public interface ISurfaceAnalysisAreaParameters { }
     public interface IVsAcquisitionParameters { }
     public interface IQuadDefinition { }
@@ -30,7 +27,6 @@ namespace Plugin.SEM.Interfaces
     public interface ISemMeaEnergyLevelSettingParameters { }
     public interface IPositionAlignmentSettings { }
     public interface ISemJobEngineAdapter { }
-    public interface IFocalReferencePlaneService { }
     public interface IAutofunction { }
     public interface IImageAnalysisSettings { }
     public class StagePositionChangedEventArgs { }
@@ -39,11 +35,8 @@ namespace Plugin.SEM.Interfaces
     public class Pair<T> { }
     public class Pair { }
     public class AutofunctionsHelper { }
-    public class SemPositionParameters { }
     public enum SemPluginState { }
     public class PluginGuidHolder { }
-    public interface ISemStage { }
     public interface ISemAppSettings { }
     public class BriefAlignmentTriggerSettings { }
-    public class Plane { }
 }
