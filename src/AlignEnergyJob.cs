@@ -199,7 +199,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
                                 var newCorrection = GetCorrection(correctionX, tile);
 
                                 AcquisitionManager.ApplyCorrection_BeamShiftOnlyIfPossible(tile.Position, correctionFullResoToUse, newCorrection, beamType);
-                                ApplyCalculatedCorrection(correctionX, tile, overApplyTiltCorrection: true);
+                                ApplyCalculatedCorrection(correctionX, tile, lastCorrection: true);
 
                                 pars.RegistrationSuccessful = true;
                                 break;

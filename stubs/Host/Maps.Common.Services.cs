@@ -1,5 +1,11 @@
 // Stand-in for the host application (Maps / Perseus): Maps.Common.Services
 namespace Maps.Common.Services
 {
-    public class MapsServices { }
+    public static class MapsServices
+    {
+        public static T GetService<T>() where T : class
+        {
+            return null;
+        }
+    }
 }

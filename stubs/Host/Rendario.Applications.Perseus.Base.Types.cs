@@ -6,6 +6,22 @@ namespace Rendario.Applications.Perseus.Base.Types
 {
     public struct Position
     {
+        public Position(double x, double y, double? z = null, double? r = null, double? at = null, double? bt = null)
+        {
+            X = new Length(x);
+            Y = new Length(y);
+            Z = z.HasValue ? new Length(z.Value) : (Length?)null;
+            R = r.HasValue ? new Angle(r.Value) : (Angle?)null;
+            AT = at.HasValue ? new Angle(at.Value) : (Angle?)null;
+            BT = bt.HasValue ? new Angle(bt.Value) : (Angle?)null;
+        }
+
+        public Length? X { get; set; }
+        public Length? Y { get; set; }
+        public Length? Z { get; set; }
+        public Angle? R { get; set; }
+        public Angle? AT { get; set; }
+        public Angle? BT { get; set; }
     }
 
     public class DataSize

@@ -1,8 +1,81 @@
 // Stand-in for the microscope (SAL): Rendario.Applications.SAL
+using System;
+using System.Collections.Generic;
+using Rendario.Applications.SAL.Imaging;
+using Rendario.Applications.SAL.Scanning;
+using Rendario.Common.Metadata;
+using Rendario.Common.Quantities;
+
 namespace Rendario.Applications.SAL
 {
-    public struct ScanResolution { }
-    public enum DetectorType { }
-    public class ParameterMismatchException { }
-    public enum PositioningCoordinateSystem { }
+    public struct ScanResolution
+    {
+        public ScanResolution(int width, int height)
+        {
+            Width = width;
+            Height = height;
+        }
+
+        public int Width { get; }
+        public int Height { get; }
+    }
+
+    public enum DetectorType
+    {
+        NavCam,
+    }
+
+    public class ParameterMismatchException : Exception
+    {
+        public ParameterMismatchException()
+        {
+        }
+
+        public ParameterMismatchException(string message)
+            : base(message)
+        {
+        }
+    }
+
+    public enum PositioningCoordinateSystem
+    {
+        StageZAbsolute,
+    }
+
+    public class Position
+    {
+        public double? X { get; set; }
+        public double? Y { get; set; }
+        public double? Z { get; set; }
+        public Angle? R { get; set; }
+
+        public global::Rendario.Applications.Perseus.Base.Types.Position ToBaseType()
+        {
+            // The host's Position has no settable coordinates here, so only an empty position can be returned.
+            return new global::Rendario.Applications.Perseus.Base.Types.Position();
+        }
+    }
+
+    public interface ISalMicroscope
+    {
+        IImaging Imaging { get; }
+        IBeams Beams { get; }
+        IPositioning Positioning { get; }
+    }
+
+    public interface IBeams
+    {
+        ICollection<BeamType> AvailableBeams { get; }
+        IBeam this[BeamType beamType] { get; }
+    }
+
+    public interface IBeam
+    {
+        IScanning Scanning { get; }
+    }
+
+    public interface IPositioning
+    {
+        Position GetPosition(PositioningCoordinateSystem coordinateSystem);
+    }
 }

@@ -88,11 +88,11 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
         #region SEM 
         
-        public void Fill_SemTileLayerAcquisitionJobParameters(ISemTilelayerAcquisitionJobParameters ijobpars, bool isForAlignment = false)
+        public void Fill_SemTileLayerAcquisitionJobParameters(ISemTilelayerAcquisitionJobParameters ijobpars, bool fillAutofunctionListOnlyWithBriefSelected = false)
         {
             bool onlySelectedEnergies = true;
 
-            if (isForAlignment)
+            if (fillAutofunctionListOnlyWithBriefSelected)
             {
                 var tileLayer = this.semProjectHelper.FindTilelayer(ijobpars.TileLayerGuid);
                 

@@ -42,7 +42,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
         public static void FromTileset(this EnergyAcquisitionJobParameters pars,
                                        Tileset tileset, int energyIndex,
-                                       IList<IAutofunctionDefinition>       autofunctions)
+                                       IList<IAutofunctionDefinition>       autofunctions = null)
         {
             pars.AcquisitionSettings            = tileset.ScanSetForSingleTile;
             pars.CenterPosition                 = tileset.CenterPosition;
