@@ -400,7 +400,6 @@ namespace Plugin.SEM.Interfaces
         Pair<double> StigmatorCenteringY { get; }
         Pair<double> Stigmator { get; }
 
-        AbsoluteOpticalSettings CreateOpticalSettingsFromISemMeaEnergyLevelSettingParameters(double scanRotationDegrees, bool useAlignments);
     }
 
     public interface IPositionAlignmentSettings

@@ -67,7 +67,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
         }
 
         public static AbsoluteOpticalSettings CreateOpticalSettingsFromISemMeaEnergyLevelSettingParameters(
-        ISemMeaEnergyLevelSettingParameters pars, double scanRotation_deg, bool useAlignments)
+        this ISemMeaEnergyLevelSettingParameters pars, double scanRotation_deg, bool useAlignments)
         {
             var os = new AbsoluteOpticalSettings();
 
