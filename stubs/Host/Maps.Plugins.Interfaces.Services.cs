@@ -24,7 +24,11 @@ namespace Maps.Plugins.Interfaces.Services
         void QueueJob(IJob job);
     }
 
-    public interface IAcquisitionJobDirector : IJobDirector { }
+    public interface IAcquisitionJobDirector : IJobDirector
+    {
+        /// <summary>The plug-in's start hands its job engine to the host with this.</summary>
+        void RegisterEngine(IJobEngine engine);
+    }
 
     public interface ISystemLockService
     {
@@ -35,6 +39,8 @@ namespace Maps.Plugins.Interfaces.Services
 
     public interface IConfigurationProvider
     {
+        string DataFolder { get; }
+
         string GetTileLayerDataFolder(ITileLayer tileLayer);
     }
 

@@ -43,7 +43,29 @@ namespace Rendario.Applications.Perseus.Base.Types
         }
     }
 
-    public class FovRectangle { }
+    /// <summary>A field of view on the stage: centre and size in meters, rotation in degrees.</summary>
+    public class FovRectangle
+    {
+        public FovRectangle(double centerX, double centerY, double width, double height, double rotationDeg)
+        {
+            CenterX = centerX;
+            CenterY = centerY;
+            Width = width;
+            Height = height;
+            RotationDeg = rotationDeg;
+        }
+
+        public double CenterX { get; }
+        public double CenterY { get; }
+        public double Width { get; }
+        public double Height { get; }
+        public double RotationDeg { get; }
+
+        public override string ToString()
+        {
+            return FormattableString.Invariant($"centre ({CenterX:G6}; {CenterY:G6}) m, {Width:G4} x {Height:G4} m, rotation {RotationDeg:0.##} deg");
+        }
+    }
 
     public class EventArgs<T> : EventArgs
     {

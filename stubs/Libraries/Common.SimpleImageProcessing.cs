@@ -3,7 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using System.Windows;
+using System.Threading.Tasks;
+using Rendario.Common.Metadata;
 using Rendario.Imaging;
 using Rendario.Imaging.IO;
 
@@ -17,8 +18,12 @@ namespace Common.SimpleImageProcessing
         public int height;
         public float[] data;
 
-        internal Img(int width, int height, float[] data = null)
+        public Img(int width, int height, float[] data = null)
         {
+            if (data != null && data.Length != width * height)
+            {
+                throw new ArgumentException($"{data.Length} values given for a {width}x{height} image.", nameof(data));
+            }
             this.width = width;
             this.height = height;
             this.data = data ?? new float[width * height];
@@ -34,10 +39,10 @@ namespace Common.SimpleImageProcessing
             ImgFormatExporter.Save(this, path);
         }
 
-        // TODO: real (TIFF, JPEG, ...); the stand-in reads the binary PGM written by the stand-in savers, null otherwise.
+        // Reads any image file System.Drawing can read, as grey values 0..255; null when there is no such file.
         public static Img Load(string path)
         {
-            if (!PnmFormat.TryReadGray(path, out var w, out var h, out var pixels))
+            if (!ImageFile.TryReadGray(path, out var w, out var h, out var pixels))
             {
                 return null;
             }
@@ -107,10 +112,10 @@ namespace Common.SimpleImageProcessing
             }
         }
 
-        // TODO: real (JPEG by extension); the stand-in writes a binary PPM.
+        // Writes the colour image in the format its extension names (TIFF, JPEG or PNG, PNG otherwise).
         public void Save(string path)
         {
-            PnmFormat.WriteRgb(path, width, height, rgb);
+            ImageFile.WriteRgb(path, width, height, rgb);
         }
 
         internal static byte ToByte(float value)
@@ -126,15 +131,6 @@ namespace Common.SimpleImageProcessing
     public class Blob
     {
         public List<Pt> Points { get; } = new List<Pt>();
-    }
-
-    public class RegistrationInfo
-    {
-        public bool Successfull { get; internal set; }
-
-        public Vector ShiftInPixels { get; internal set; }
-
-        public Vector ShiftInMeters { get; internal set; }
     }
 
     // INI-like store: [section] lines followed by key=value lines.
@@ -207,7 +203,7 @@ namespace Common.SimpleImageProcessing
 
     public static class ImageIO
     {
-        // TODO: real (TIFF/JPEG by extension); the stand-in writes a binary PGM.
+        // Writes the image in the format its extension names (TIFF, JPEG or PNG, PNG otherwise).
         public static void Save(AdornedImage image, string path)
         {
             AdornedImageIO.Save(path, image);
@@ -216,46 +212,89 @@ namespace Common.SimpleImageProcessing
 
     public static class ImgFormatExporter
     {
-        // TODO: real (TIFF/JPEG by extension); the stand-in writes a binary PGM (values clamped to 0..255).
+        // Writes the image as 8-bit grey (values clamped to 0..255) in the format its extension names
+        // (TIFF, JPEG or PNG, PNG otherwise).
         public static void Save(Img img, string path)
         {
-            PnmFormat.WriteGray(path, img.width, img.height, img.ToBytes());
+            ImageFile.WriteGray(path, img.width, img.height, img.ToBytes());
         }
     }
 
     public static class ImgFilter
     {
-        // Box blur of the given radius (stand-in for a Gaussian), in place.
+        // Gaussian blur with standard deviation radius (pixels), separable, edges extended; in place.
         public static Img Blur(Img img, float radius)
         {
-            var r = (int)Math.Round(radius);
-            if (r <= 0 || img.width == 0 || img.height == 0)
+            if (!(radius > 0) || img.width == 0 || img.height == 0)
             {
                 return img;
             }
+            var kernel = GaussianKernel(radius);
             var tmp = new float[img.data.Length];
-            BoxPass(img.data, tmp, img.width, img.height, r, true);
-            BoxPass(tmp, img.data, img.width, img.height, r, false);
+            Convolve(img.data, tmp, img.width, img.height, kernel, true);
+            Convolve(tmp, img.data, img.width, img.height, kernel, false);
             return img;
         }
 
-        private static void BoxPass(float[] src, float[] dst, int width, int height, int r, bool horizontal)
+        // Normalized weights for offsets -half..half, half = ceil(3 sigma).
+        private static float[] GaussianKernel(float sigma)
         {
-            int lines = horizontal ? height : width;
-            int length = horizontal ? width : height;
-            for (var line = 0; line < lines; line++)
+            var half = (int)Math.Ceiling(3 * sigma);
+            var kernel = new float[2 * half + 1];
+            var sum = 0.0;
+            for (var k = -half; k <= half; k++)
             {
-                for (var i = 0; i < length; i++)
+                var w = Math.Exp(-0.5 * k * k / (sigma * sigma));
+                kernel[k + half] = (float)w;
+                sum += w;
+            }
+            for (var i = 0; i < kernel.Length; i++)
+            {
+                kernel[i] = (float)(kernel[i] / sum);
+            }
+            return kernel;
+        }
+
+        // Rows are independent: they are done in parallel.
+        private static void Convolve(float[] src, float[] dst, int width, int height, float[] kernel, bool horizontal)
+        {
+            var half = kernel.Length / 2;
+            if (horizontal)
+            {
+                Parallel.For(0, height, () => new float[width + 2 * half], (y, state, line) =>
                 {
-                    var sum = 0f;
-                    for (var k = -r; k <= r; k++)
+                    for (var i = -half; i < width + half; i++)
                     {
-                        var j = Math.Min(length - 1, Math.Max(0, i + k));
-                        sum += horizontal ? src[line * width + j] : src[j * width + line];
+                        line[i + half] = src[y * width + Math.Min(width - 1, Math.Max(0, i))];
                     }
-                    var index = horizontal ? line * width + i : i * width + line;
-                    dst[index] = sum / (2 * r + 1);
-                }
+                    for (var x = 0; x < width; x++)
+                    {
+                        var sum = 0f;
+                        for (var k = 0; k < kernel.Length; k++)
+                        {
+                            sum += kernel[k] * line[x + k];
+                        }
+                        dst[y * width + x] = sum;
+                    }
+                    return line;
+                }, line => { });
+            }
+            else
+            {
+                Parallel.For(0, height, y =>
+                {
+                    var row = y * width;
+                    Array.Clear(dst, row, width);
+                    for (var k = 0; k < kernel.Length; k++)
+                    {
+                        var source = Math.Min(height - 1, Math.Max(0, y + k - half)) * width;
+                        var weight = kernel[k];
+                        for (var x = 0; x < width; x++)
+                        {
+                            dst[row + x] += weight * src[source + x];
+                        }
+                    }
+                });
             }
         }
     }
@@ -314,7 +353,7 @@ namespace Common.SimpleImageProcessing
 
     public static class ImgGeometry
     {
-        // Nearest-neighbour resize to the given width keeping the aspect ratio, in place.
+        // Resize to the given width keeping the aspect ratio (area average when shrinking, linear when enlarging), in place.
         public static Img Resize(Img img, int newWidth)
         {
             if (newWidth <= 0 || img.width <= 0 || img.height <= 0 || newWidth == img.width)
@@ -322,19 +361,9 @@ namespace Common.SimpleImageProcessing
                 return img;
             }
             var newHeight = Math.Max(1, (int)Math.Round((double)img.height * newWidth / img.width));
-            var resized = new float[newWidth * newHeight];
-            for (var y = 0; y < newHeight; y++)
-            {
-                var sy = Math.Min(img.height - 1, y * img.height / newHeight);
-                for (var x = 0; x < newWidth; x++)
-                {
-                    var sx = Math.Min(img.width - 1, x * img.width / newWidth);
-                    resized[y * newWidth + x] = img.data[sy * img.width + sx];
-                }
-            }
+            img.data = Resampling.Resample(img.data, img.width, img.height, newWidth, newHeight);
             img.width = newWidth;
             img.height = newHeight;
-            img.data = resized;
             return img;
         }
 
@@ -357,25 +386,6 @@ namespace Common.SimpleImageProcessing
         }
     }
 
-    public static class RegistrationX
-    {
-        // TODO: real (phase correlation); the stand-in reports a successful registration with zero shift.
-        public static RegistrationInfo Register(Img reference, Img tested, int maxShiftPercent, Strategy strategy)
-        {
-            return new RegistrationInfo
-            {
-                Successfull = true,
-                ShiftInPixels = new Vector(0, 0),
-                ShiftInMeters = new Vector(0, 0)
-            };
-        }
-    }
-
-    public enum Strategy
-    {
-        Strategy_1
-    }
-
     public struct Pt
     {
         public Pt(int x, int y)
@@ -386,20 +396,6 @@ namespace Common.SimpleImageProcessing
 
         public int X { get; }
         public int Y { get; }
-    }
-
-    public static class ImgStatistics
-    {
-        // TODO: real (windowed SSIM); the stand-in reports identical images: map of ones, similarity 1.
-        public static double SsimMapFast(Img img1, Img img2, out Img ssimMap, float e1, float e2)
-        {
-            ssimMap = new Img(img1.width, img1.height);
-            for (var i = 0; i < ssimMap.data.Length; i++)
-            {
-                ssimMap.data[i] = 1f;
-            }
-            return 1.0;
-        }
     }
 
     public static class ImgDrawing
@@ -426,35 +422,34 @@ namespace Common.SimpleImageProcessing
         }
     }
 
-    public class BlobFinderAlg
-    {
-        // TODO: real (hysteresis thresholding and connected components); the stand-in finds no blobs.
-        public Dictionary<int, Blob> FindAllBlobs(Img img, out Img mask, float threshold1, float threshold2)
-        {
-            mask = new Img(img.width, img.height);
-            return new Dictionary<int, Blob>();
-        }
-    }
-
     public static class ImageUtils
     {
-        // Nearest-neighbour scaling; the metadata is shared with the source image.
+        // Scales the image to width x height pixels (area average when shrinking, linear when enlarging);
+        // the pixel size in the metadata follows.
         public static AdornedImage Scale(AdornedImage image, int width, int height)
         {
-            var src = image.Image;
-            var pixels = new byte[width * height];
-            for (var y = 0; y < height; y++)
+            if (width <= 0 || height <= 0)
             {
-                var sy = Math.Min(src.Size.Height - 1, y * src.Size.Height / height);
-                for (var x = 0; x < width; x++)
-                {
-                    var sx = Math.Min(src.Size.Width - 1, x * src.Size.Width / width);
-                    pixels[y * width + x] = src.Pixels[sy * src.Size.Width + sx];
-                }
+                throw new ArgumentOutOfRangeException(nameof(width), $"Cannot scale an image to {width}x{height} pixels.");
             }
-            return new AdornedImage(new RawImage(width, height, pixels), image.Metadata);
+            var src = image.Image;
+            var values = new float[src.Pixels.Length];
+            for (var i = 0; i < values.Length; i++)
+            {
+                values[i] = src.Pixels[i];
+            }
+            var scaled = Resampling.Resample(values, src.Size.Width, src.Size.Height, width, height);
+            var pixels = new byte[scaled.Length];
+            for (var i = 0; i < pixels.Length; i++)
+            {
+                pixels[i] = ImgColor.ToByte(scaled[i]);
+            }
+            var metadata = (image.Metadata ?? new MetadataQuantified()).Resampled(
+                (double)width / Math.Max(1, src.Size.Width), (double)height / Math.Max(1, src.Size.Height));
+            return new AdornedImage(new RawImage(width, height, pixels), metadata);
         }
 
+        // The image scaled to the given width, keeping its aspect ratio.
         public static AdornedImage MakeThumbNail(AdornedImage image, int width)
         {
             var size = image.Image.Size;
@@ -475,6 +470,17 @@ namespace Common.SimpleImageProcessing
             return CreateFromRawImage(image.Image);
         }
 
+        // Values are rounded and clamped to 0..255.
+        public static RawImage CreateRawImage(Img img)
+        {
+            return new RawImage(img.width, img.height, img.ToBytes());
+        }
+
+        public static AdornedImage CreateAdornedImage(Img img, MetadataQuantified metadata = null)
+        {
+            return new AdornedImage(CreateRawImage(img), metadata ?? new MetadataQuantified());
+        }
+
         internal static Img FromBytes(int width, int height, byte[] pixels)
         {
             var img = new Img(width, height);
@@ -483,6 +489,78 @@ namespace Common.SimpleImageProcessing
                 img.data[i] = pixels[i];
             }
             return img;
+        }
+    }
+
+    // Separable resampling of a grey image: area average when shrinking, linear interpolation when enlarging.
+    internal static class Resampling
+    {
+        internal static float[] Resample(float[] src, int width, int height, int newWidth, int newHeight)
+        {
+            var rows = new float[newWidth * height];
+            var weightsX = Weights(width, newWidth);
+            for (var y = 0; y < height; y++)
+            {
+                Apply(src, y * width, 1, weightsX, rows, y * newWidth, 1);
+            }
+            var result = new float[newWidth * newHeight];
+            var weightsY = Weights(height, newHeight);
+            for (var x = 0; x < newWidth; x++)
+            {
+                Apply(rows, x, newWidth, weightsY, result, x, newWidth);
+            }
+            return result;
+        }
+
+        private static void Apply(float[] src, int srcStart, int srcStep, List<KeyValuePair<int, float>>[] weights, float[] dst, int dstStart, int dstStep)
+        {
+            for (var j = 0; j < weights.Length; j++)
+            {
+                var sum = 0f;
+                foreach (var w in weights[j])
+                {
+                    sum += w.Value * src[srcStart + w.Key * srcStep];
+                }
+                dst[dstStart + j * dstStep] = sum;
+            }
+        }
+
+        // For each of the m output samples, the source samples (of n) it is made of and their weights.
+        private static List<KeyValuePair<int, float>>[] Weights(int n, int m)
+        {
+            var weights = new List<KeyValuePair<int, float>>[m];
+            var scale = (double)n / m;
+            for (var j = 0; j < m; j++)
+            {
+                var list = new List<KeyValuePair<int, float>>();
+                if (m <= n)
+                {
+                    var from = j * scale;
+                    var to = (j + 1) * scale;
+                    for (var i = (int)Math.Floor(from); i < Math.Min(n, (int)Math.Ceiling(to)); i++)
+                    {
+                        var cover = Math.Min(to, i + 1) - Math.Max(from, i);
+                        if (cover > 0)
+                        {
+                            list.Add(new KeyValuePair<int, float>(i, (float)(cover / scale)));
+                        }
+                    }
+                }
+                else
+                {
+                    var position = Math.Min(n - 1, Math.Max(0, (j + 0.5) * scale - 0.5));
+                    var i0 = (int)Math.Floor(position);
+                    var i1 = Math.Min(n - 1, i0 + 1);
+                    var t = (float)(position - i0);
+                    list.Add(new KeyValuePair<int, float>(i0, 1 - t));
+                    if (i1 != i0)
+                    {
+                        list.Add(new KeyValuePair<int, float>(i1, t));
+                    }
+                }
+                weights[j] = list;
+            }
+            return weights;
         }
     }
 }

@@ -3,8 +3,14 @@ using System;
 
 namespace Maps.LoggingService
 {
+    // Writes one line per call to standard error, or to Sink when one is set.
     public static class Log
     {
+        private static readonly object Locker = new object();
+
+        // Receives every line instead of standard error when set (the example can capture the log with it).
+        public static Action<string> Sink { get; set; }
+
         public static void Trace(object sender, string message, Exception e = null)
         {
             Write("TRACE", sender, message, e);
@@ -33,7 +39,16 @@ namespace Maps.LoggingService
             {
                 line += $" ({e.GetType().Name}: {e.Message})";
             }
-            Console.Error.WriteLine(line);
+            var sink = Sink;
+            if (sink != null)
+            {
+                sink(line);
+                return;
+            }
+            lock (Locker)
+            {
+                Console.Error.WriteLine(line);
+            }
         }
     }
 }

@@ -51,8 +51,7 @@ namespace Rendario.Applications.SAL
 
         public global::Rendario.Applications.Perseus.Base.Types.Position ToBaseType()
         {
-            // The host's Position has no settable coordinates here, so only an empty position can be returned.
-            return new global::Rendario.Applications.Perseus.Base.Types.Position();
+            return new global::Rendario.Applications.Perseus.Base.Types.Position(X ?? 0, Y ?? 0, Z, R?.Radians);
         }
     }
 

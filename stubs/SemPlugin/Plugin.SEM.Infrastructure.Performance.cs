@@ -1,6 +1,7 @@
 // Stand-in for the host SEM plug-in: Plugin.SEM.Infrastructure.Performance
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 
 namespace Plugin.SEM.Infrastructure.Performance
@@ -8,6 +9,9 @@ namespace Plugin.SEM.Infrastructure.Performance
     public static class Profiler
     {
         private static readonly ConcurrentDictionary<string, TimeSpan> lastDurations = new ConcurrentDictionary<string, TimeSpan>();
+
+        // How long the last measurement of each name took (for printing).
+        public static IReadOnlyDictionary<string, TimeSpan> LastDurations => new Dictionary<string, TimeSpan>(lastDurations);
 
         public static IDisposable Log(string name)
         {

@@ -4,95 +4,185 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Common.SimpleImageProcessing;
 using Plugin.SEM.Interfaces.DataStructures;
 using Plugin.SEM.Interfaces.Enums;
+using Maps.LoggingService;
 using Rendario.Imaging;
+using Rendario.Imaging.IO;
 
 namespace Plugin.SEM.Infrastructure
 {
+    // Images of the acquisition on disk under the root folder, saved as TIFF (with a ".json" pixel size sidecar
+    // when the pixel size is known); folders are created on demand. Where each kind goes: DataStorageSettings.
     public class DataStorage
     {
-        private readonly DataStorageSettings settings;
-        private readonly HashSet<string> storedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private readonly List<string> storedFiles = new List<string>();
+        private readonly List<string> loadedFiles = new List<string>();
         private readonly object locker = new object();
 
         public DataStorage(string rootFolder)
+            : this(new DataStorageSettings(rootFolder))
         {
-            settings = new DataStorageSettings(rootFolder);
+        }
+
+        public DataStorage(DataStorageSettings settings)
+        {
+            Settings = settings ?? throw new ArgumentNullException(nameof(settings));
+        }
+
+        public DataStorageSettings Settings { get; }
+
+        // Every file written, in order (for printing).
+        public IReadOnlyList<string> StoredFiles
+        {
+            get { lock (locker) { return storedFiles.ToList(); } }
+        }
+
+        // Every stored image read back, in order (for printing).
+        public IReadOnlyList<string> LoadedFiles
+        {
+            get { lock (locker) { return loadedFiles.ToList(); } }
         }
 
         public string StoreFinalTileImage(AdornedImage image, TileInfo tileInfo, int channelIndex)
         {
-            return Record(image, settings.GetFinalTileImagePath(tileInfo, channelIndex));
+            return Store(image, Settings.GetFinalTileImagePath(tileInfo, channelIndex));
         }
 
         public string StoreFinalTileImageMini(AdornedImage image, TileInfo tileInfo, int channelIndex)
         {
-            return Record(image, settings.GetFinalTileImageMiniPath(tileInfo, channelIndex));
+            return Store(image, Settings.GetFinalTileImageMiniPath(tileInfo, channelIndex));
         }
 
         public string StoreTestingTileImage(AdornedImage image, TileInfo tileInfo)
         {
-            return Record(image, settings.GetTileImagePath("Testing", tileInfo, 0));
+            return Store(image, Settings.GetTestingTileImagePath(tileInfo));
         }
 
         public string StoreReferenceTileImage(AdornedImage image, TileInfo tileInfo)
         {
-            return Record(image, settings.GetTileImagePath("Reference", tileInfo, 0));
+            return Store(image, Settings.GetReferenceTileImagePath(tileInfo));
         }
 
+        // The reference image of the tile stored for cut tileInfo.CutIndex + cutOffset; null when there is none.
         public AdornedImage TryLoadReferenceTileImage(TileInfo tileInfo, int cutOffset)
         {
-            // Nothing is written to disk by this stand-in, so there is never a stored image to load.
-            return null;
+            if (tileInfo == null || tileInfo.CutIndex + cutOffset < 0)
+            {
+                return null;
+            }
+            var other = new TileInfo();
+            other.CopyFrom(tileInfo);
+            other.CutIndex += cutOffset;
+            return Load(Settings.GetReferenceTileImagePath(other));
         }
 
         public string StoreTestingOverviewImage(AdornedImage image, PlaneInfo planeInfo)
         {
-            return Record(image, settings.GetOverviewImagePath("Testing", planeInfo, 0));
+            return Store(image, Settings.GetTestingOverviewImagePath(planeInfo));
         }
 
         public string StoreReferenceOverviewImage(AdornedImage image, PlaneInfo planeInfo)
         {
-            return Record(image, settings.GetOverviewImagePath("Reference", planeInfo, 0));
+            return Store(image, Settings.GetReferenceOverviewImagePath(planeInfo));
         }
 
+        // The reference overview of the tile set stored for cut planeInfo.CutIndex + cutOffset; null when there is none.
         public AdornedImage TryLoadReferenceOverviewImage(PlaneInfo planeInfo, int cutOffset)
         {
-            return null;
+            if (planeInfo == null || planeInfo.CutIndex + cutOffset < 0)
+            {
+                return null;
+            }
+            var other = new PlaneInfo
+            {
+                TilesetGuid = planeInfo.TilesetGuid,
+                CutIndex = planeInfo.CutIndex + cutOffset,
+                EnergyInfo = planeInfo.EnergyInfo
+            };
+            return Load(Settings.GetReferenceOverviewImagePath(other));
         }
 
         public string StoreAligningImage(AdornedImage image, string prefix, string tilesetName, int energyIndex)
         {
-            return Record(image, settings.GetAligningImagePath(prefix, tilesetName, energyIndex));
+            return Store(image, Settings.GetAligningImagePath(prefix, tilesetName, energyIndex));
         }
 
         public AdornedImage LoadAligningImage(string prefix, string tilesetName, int energyIndex)
         {
-            return null;
+            return Load(Settings.GetAligningImagePath(prefix, tilesetName, energyIndex));
         }
 
+        // Each snapshot gets a new file: Snapshots/snapshot_z<cut>_<n>.tif.
         public string StoreSnapshotImage(AdornedImage image, int cutIndex)
         {
-            return Record(image, settings.GetSnapshotImagePath(cutIndex));
+            lock (locker)
+            {
+                string path;
+                var number = 1;
+                do
+                {
+                    path = Settings.GetSnapshotImagePath(cutIndex, number++);
+                }
+                while (File.Exists(path) || storedFiles.Contains(path));
+                return Store(image, path);
+            }
         }
 
-        private string Record(AdornedImage image, string path)
+        private string Store(AdornedImage image, string path)
         {
+            if (image?.Image == null)
+            {
+                Log.Warning(this, $"No image to store as {path}.");
+                return path;
+            }
+            AdornedImageIO.Save(path, image);
+            lock (locker)
+            {
+                storedFiles.Add(path);
+            }
+            return path;
+        }
+
+        private AdornedImage Load(string path)
+        {
+            AdornedImage image;
+            try
+            {
+                image = AdornedImageIO.Load(path);
+            }
+            catch (Exception e)
+            {
+                Log.Warning(this, $"Cannot read the stored image {path}.", e);
+                return null;
+            }
             if (image != null)
             {
                 lock (locker)
                 {
-                    storedPaths.Add(path);
+                    loadedFiles.Add(path);
                 }
             }
-            return path;
+            return image;
         }
     }
 
+    // Where the data storage puts things, under the root folder:
+    //   <tile set guid>/Final/z<cut>_e<energy>/tile_y<row>_x<column>_c<channel>.tif     final tile images
+    //   <tile set guid>/Thumbnails/z<cut>_e<energy>/tile_y<row>_x<column>_c<channel>.tif thumbnails ("mini")
+    //   <tile set guid>/Reference/z<cut>/tile_y<row>_x<column>.tif, overview.tif          stabilization references (one per cut, shared by all energies)
+    //   <tile set guid>/Testing/z<cut>_e<energy>/tile_y<row>_x<column>.tif, overview.tif  stabilization testing images
+    //   <tile set guid>/Aligning/<aligning type>/z<plane>[/e<energy>]                    aligning data (CSV, autofunction diagnostics)
+    //   <tile set guid>/Debris                                                         debris analysis
+    //   <tile set guid>/<version>/<sub dir>                                            aligning analysis images
+    //   Aligning/<tile set name>/<prefix>_e<energy>.tif                                aligning test grabs
+    //   Snapshots/snapshot_z<cut>_<n>.tif                                              snapshots and preview tiles
+    // Cuts and planes have four digits, energies two, rows and columns three (counted from 1).
     public class DataStorageSettings
     {
         public const string FileCsvAligning = "aligning.csv";
+        public const string ImageExtension = ".tif";
 
         public static class Debris
         {
@@ -121,10 +211,10 @@ namespace Plugin.SEM.Infrastructure
 
         public string GetAligningImageFilename(string prefix, int energyIndex, string postFix)
         {
-            return Invariant("{0}_e{1:00}_{2}.tif", prefix, energyIndex, postFix);
+            return Invariant("{0}_e{1:00}_{2}{3}", prefix, energyIndex, postFix, ImageExtension);
         }
 
-        public string GetAligningFinalImageFilename(double energy, string extension = ".tif")
+        public string GetAligningFinalImageFilename(double energy, string extension = ImageExtension)
         {
             return Invariant("final_{0:0}eV{1}", energy, extension);
         }
@@ -139,41 +229,61 @@ namespace Plugin.SEM.Infrastructure
             return Path.Combine(GetTilesetPath(tilesetGuid), "Debris");
         }
 
+        public string GetFinalTileImagePath(TileInfo tileInfo, int channelIndex)
+        {
+            return Path.Combine(GetCutAndEnergyPath("Final", tileInfo), TileFileName(tileInfo, Invariant("_c{0}", channelIndex)));
+        }
+
         public string GetFinalTileImageMiniPath(TileInfo tileInfo, int channelIndex)
         {
-            return GetTileImagePath("Thumbnails", tileInfo, channelIndex);
+            return Path.Combine(GetCutAndEnergyPath("Thumbnails", tileInfo), TileFileName(tileInfo, Invariant("_c{0}", channelIndex)));
         }
 
-        internal string GetFinalTileImagePath(TileInfo tileInfo, int channelIndex)
+        public string GetReferenceTileImagePath(TileInfo tileInfo)
         {
-            return GetTileImagePath("Final", tileInfo, channelIndex);
+            return Path.Combine(GetCutPath("Reference", tileInfo), TileFileName(tileInfo, string.Empty));
         }
 
-        internal string GetTileImagePath(string kind, TileInfo tileInfo, int channelIndex)
+        public string GetTestingTileImagePath(TileInfo tileInfo)
+        {
+            return Path.Combine(GetCutAndEnergyPath("Testing", tileInfo), TileFileName(tileInfo, string.Empty));
+        }
+
+        public string GetReferenceOverviewImagePath(PlaneInfo planeInfo)
+        {
+            return Path.Combine(GetCutPath("Reference", planeInfo), "overview" + ImageExtension);
+        }
+
+        public string GetTestingOverviewImagePath(PlaneInfo planeInfo)
+        {
+            return Path.Combine(GetCutAndEnergyPath("Testing", planeInfo), "overview" + ImageExtension);
+        }
+
+        public string GetAligningImagePath(string prefix, string tilesetName, int energyIndex)
+        {
+            return Path.Combine(RootFolder, "Aligning", SafeName(tilesetName), Invariant("{0}_e{1:00}{2}", prefix, energyIndex, ImageExtension));
+        }
+
+        public string GetSnapshotImagePath(int cutIndex, int number)
+        {
+            return Path.Combine(RootFolder, "Snapshots", Invariant("snapshot_z{0:0000}_{1:000}{2}", cutIndex, number, ImageExtension));
+        }
+
+        private static string TileFileName(TileInfo tileInfo, string suffix)
         {
             var tileIndex = tileInfo?.TileIndex;
-            var name = tileIndex == null
-                ? Invariant("tile_c{0}.tif", channelIndex)
-                : Invariant("tile_y{0:000}_x{1:000}_c{2}.tif", tileIndex.Y + 1, tileIndex.X + 1, channelIndex);
-            return Path.Combine(GetPlanePath(kind, tileInfo), name);
+            return tileIndex == null
+                ? "tile" + suffix + ImageExtension
+                : Invariant("tile_y{0:000}_x{1:000}{2}{3}", tileIndex.Y + 1, tileIndex.X + 1, suffix, ImageExtension);
         }
 
-        internal string GetOverviewImagePath(string kind, PlaneInfo planeInfo, int channelIndex)
+        private string GetCutPath(string kind, PlaneInfo planeInfo)
         {
-            return Path.Combine(GetPlanePath(kind, planeInfo), Invariant("overview_c{0}.tif", channelIndex));
+            if (planeInfo == null) return Path.Combine(RootFolder, kind);
+            return Path.Combine(GetTilesetPath(planeInfo.TilesetGuid), kind, Invariant("z{0:0000}", planeInfo.CutIndex));
         }
 
-        internal string GetAligningImagePath(string prefix, string tilesetName, int energyIndex)
-        {
-            return Path.Combine(RootFolder, "Aligning", tilesetName ?? string.Empty, Invariant("{0}_e{1:00}.tif", prefix, energyIndex));
-        }
-
-        internal string GetSnapshotImagePath(int cutIndex)
-        {
-            return Path.Combine(RootFolder, "Snapshots", Invariant("snapshot_z{0:0000}_{1:N}.tif", cutIndex, Guid.NewGuid()));
-        }
-
-        private string GetPlanePath(string kind, PlaneInfo planeInfo)
+        private string GetCutAndEnergyPath(string kind, PlaneInfo planeInfo)
         {
             if (planeInfo == null) return Path.Combine(RootFolder, kind);
             var energyIndex = planeInfo.EnergyInfo?.EnergyIndex ?? 0;
@@ -183,6 +293,16 @@ namespace Plugin.SEM.Infrastructure
         private string GetTilesetPath(Guid tilesetGuid)
         {
             return Path.Combine(RootFolder, tilesetGuid.ToString());
+        }
+
+        private static string SafeName(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return "unnamed";
+            foreach (var c in Path.GetInvalidFileNameChars())
+            {
+                name = name.Replace(c, '_');
+            }
+            return name;
         }
 
         private static string Invariant(string format, params object[] args)
@@ -344,12 +464,64 @@ namespace Plugin.SEM.Infrastructure
 
     public static class ImageQuality
     {
+        private const int Bands = 8;
+
+        // Compares the thumbnail with the previous cut's thumbnail band by band (8 horizontal bands, each
+        // registered on its own): when the bands' horizontal shifts differ by more than LD_threshold thumbnail
+        // pixels, part of the image slid sideways while it was scanned. Without both thumbnails of the same size
+        // nothing is found. One CSV line per band is appended to phaseCorrelationCsvPath.
         public static LateralDisplacementCheckingResult CheckMiniImageForLateralDisplacement(
             string miniImagePath, string previousMiniImagePath, LateralDisplacementSettings settings,
             string phaseCorrelationCsvPath, int tryNumber, int cutIndex, int energyIndex)
         {
-            // No image analysis in the stand-in: report a clean image.
-            return new LateralDisplacementCheckingResult { IsLateralDisplacementPresent = false };
+            var result = new LateralDisplacementCheckingResult();
+            var current = Img.Load(miniImagePath);
+            var previous = Img.Load(previousMiniImagePath);
+            if (current == null || previous == null || current.width != previous.width || current.height != previous.height
+                || current.height < Bands * 8)
+            {
+                return result;
+            }
+            if (settings != null && settings.LD_spacialKernelRadius > 0)
+            {
+                ImgFilter.Blur(current, (float)settings.LD_spacialKernelRadius);
+                ImgFilter.Blur(previous, (float)settings.LD_spacialKernelRadius);
+            }
+
+            var bandHeight = current.height / Bands;
+            var shifts = new List<double>();
+            var lines = new List<string>();
+            for (var band = 0; band < Bands; band++)
+            {
+                var info = RegistrationX.Register(Band(current, band, bandHeight), Band(previous, band, bandHeight), 25, Strategy.Strategy_1);
+                if (info.Successfull)
+                {
+                    shifts.Add(info.ShiftInPixels.X);
+                }
+                lines.Add(string.Format(CultureInfo.InvariantCulture, "{0}, {1}, {2}, {3}, {4:0.00}, {5:0.00}, {6:0.000}, {7}",
+                    cutIndex, energyIndex, tryNumber, band, info.ShiftInPixels.X, info.ShiftInPixels.Y, info.Quality, info.Successfull));
+            }
+
+            var threshold = settings != null && settings.LD_threshold > 0 ? settings.LD_threshold : 1.0;
+            result.IsLateralDisplacementPresent = shifts.Count >= 2 && shifts.Max() - shifts.Min() > threshold;
+
+            if (!string.IsNullOrEmpty(phaseCorrelationCsvPath))
+            {
+                DirUtils.CreateDirectoryForPathIfNeeded(phaseCorrelationCsvPath);
+                if (!File.Exists(phaseCorrelationCsvPath))
+                {
+                    lines.Insert(0, "cut, energy, try, band, dx[px], dy[px], quality, registered");
+                }
+                File.AppendAllLines(phaseCorrelationCsvPath, lines);
+            }
+            return result;
+        }
+
+        private static Img Band(Img img, int band, int bandHeight)
+        {
+            var data = new float[img.width * bandHeight];
+            Array.Copy(img.data, band * bandHeight * img.width, data, 0, data.Length);
+            return new Img(img.width, bandHeight, data);
         }
     }
 }

@@ -48,6 +48,12 @@ namespace Plugin.SEM.Interfaces
         double GetScanRotationDeg(BeamType beamType);
         void SetScanRotationDeg(BeamType beamType, double scanRotationDeg);
         double GetScanRotationCalibrationOffset(BeamType beamType);
+
+        // The column's optical settings as a whole (working distance, contrast and brightness of the quad's
+        // detector, stigmator, stigmator centering, lens alignment, source tilt; image shift = current beam shift).
+        AbsoluteOpticalSettings ReadOpticalSettings(BeamType beamType, int quadIndex);
+        // Sets every value that is not null; the image shift is left alone (beam shift is set through the stage).
+        void ApplyOpticalSettings(OpticalSettings opticalSettings, BeamType beamType, int quadIndex);
     }
 
     public interface ISemStage
@@ -68,6 +74,8 @@ namespace Plugin.SEM.Interfaces
 
         Pair<double> GetBeamShift(BeamType beamType);
         void SetBeamShift(BeamType beamType, Pair<double> beamShift);
+        // Range of each beam shift coordinate (meters); a larger shift is cut to the range.
+        ValueRange GetBeamShiftLimits(BeamType beamType);
 
         void ClearBeamPositionCorrection();
         void ClearMechanicalPositionCorrection();
@@ -204,8 +212,22 @@ namespace Plugin.SEM.Interfaces
 
         public double GetZ(Pair<double> point, double rotationRad)
         {
-            // Pair<T> exposes no coordinates here, so the plane is taken as level at the mean height of its three points.
-            return (Z1 + Z2 + Z3) / 3;
+            // The three points were taken at stage rotation RotationDeg: turn the point back into that frame.
+            double turn = -(rotationRad - RotationDeg * Math.PI / 180.0);
+            double x = point.X * Math.Cos(turn) - point.Y * Math.Sin(turn);
+            double y = point.X * Math.Sin(turn) + point.Y * Math.Cos(turn);
+
+            double ax = Point2.X - Point1.X, ay = Point2.Y - Point1.Y, az = Z2 - Z1;
+            double bx = Point3.X - Point1.X, by = Point3.Y - Point1.Y, bz = Z3 - Z1;
+            double nx = ay * bz - az * by;
+            double ny = az * bx - ax * bz;
+            double nz = ax * by - ay * bx;
+            if (Math.Abs(nz) <= 1e-9 * Math.Sqrt((ax * ax + ay * ay) * (bx * bx + by * by)))
+            {
+                // The points are on one line: no plane, take their mean height.
+                return (Z1 + Z2 + Z3) / 3;
+            }
+            return Z1 - (nx * (x - Point1.X) + ny * (y - Point1.Y)) / nz;
         }
     }
 }

@@ -69,7 +69,7 @@ namespace Plugin.SEM.Interfaces
         IVsAcquisitionParameters VsAcquisitionParameters { get; }
         JobType CurrentJobType { get; }
         ScanResolution ScanResolution { get; }
-        Time? DwellTime { get; }
+        Time DwellTime { get; }
         Length Hfw { get; }
         bool IsSelectedForAcquisition { get; set; }
         IReducedAreaParameters ReducedAreaParameters { get; }

@@ -1,4 +1,6 @@
 // Stand-in for the maker's libraries: Rendario.Common.Quantities (electrical quantities used by the SEM interfaces)
+using System.Globalization;
+
 namespace Rendario.Common.Quantities
 {
     public struct Voltage
@@ -9,6 +11,11 @@ namespace Rendario.Common.Quantities
         }
 
         public double RawValue { get; }
+
+        public override string ToString()
+        {
+            return RawValue.ToString("G6", CultureInfo.InvariantCulture) + " V";
+        }
     }
 
     public struct Current
@@ -19,5 +26,10 @@ namespace Rendario.Common.Quantities
         }
 
         public double RawValue { get; }
+
+        public override string ToString()
+        {
+            return RawValue.ToString("G6", CultureInfo.InvariantCulture) + " A";
+        }
     }
 }

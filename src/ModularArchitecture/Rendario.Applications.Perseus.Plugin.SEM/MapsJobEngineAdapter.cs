@@ -276,7 +276,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM
             {
                 this.SetJobPrerequisities();
             }
-            else if (state == JobState.Pausing)
+            else if (state == JobState.Stopping)
             {
                 this.ResetPlatformSettingsToOriginalValues();
             }
@@ -293,7 +293,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM
                     this.semParametersSynchronizer.OnSBFIJobStopped(jobInfo.StoppedByUser);
                 }
             }
-            if (state == JobState.Joined)
+            if (state == JobState.Finished)
             {
                 lock (this.stateChangeLock)
                 {

@@ -1,0 +1,34 @@
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.JobEstimationStatisticsService;
+using Plugin.SEM.Infrastructure;
+using Plugin.SEM.Interfaces;
+
+namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
+{
+    /// <summary>
+    /// The plug-in's start: the host calls it with its service locator; the plug-in builds its job engine and hands it to the host.
+    /// </summary>
+    public static class MeaPlugin
+    {
+        public static MapsJobEngineAdapter Start(IServiceLocator services)
+        {
+            var maps = new MapsInteroperability(services);
+            var microscope = services.GetService<ISemMicroscopeManager>();
+            var settings = services.GetService<ISemSettingsService>();
+            var projectHelper = services.GetService<ISemProjectHelper>();
+            var synchronizer = services.GetService<ISemParametersSynchronizer>();
+            var storageSettings = new DataStorageSettings(maps.ConfigurationProvider.DataFolder);
+
+            var jobTools = new JobTools(maps, synchronizer, microscope, maps.LayersManagerService, settings,
+                services.GetService<IAcquisitionManager>(), projectHelper, storageSettings, new DataStorage(storageSettings),
+                services.GetService<IFocalReferencePlaneService>(), services.GetService<ITimeEstimator>(),
+                services.GetService<IJobEstimationStatisticsService>());
+            jobTools.JobsFactory = new JobFactory(maps, microscope, maps.LayersManagerService, settings, projectHelper, jobTools,
+                services.GetService<ISemTileLayerManager>(), services.GetService<ISemTileLayerListService>());
+
+            var engine = new MapsJobEngineAdapter(services, jobTools, microscope, synchronizer, projectHelper);
+            services.GetService<IAcquisitionJobDirector>().RegisterEngine(engine);
+            return engine;
+        }
+    }
+}
