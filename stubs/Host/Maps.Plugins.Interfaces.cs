@@ -99,5 +99,5 @@ namespace Maps.Plugins.Interfaces
 
     public interface ISingleAcquisitionJob { }
     public interface ITilePreviewJob { }
-    public interface ISbfiJobParamaters { }
+    public interface ISbfiJobParamaters : global::Plugin.SEM.Interfaces.ISemJobParameters { }
 }
