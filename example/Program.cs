@@ -53,21 +53,24 @@ namespace MeaHost
             engine.Stopped += (sender, e) => Print("engine", "STOPPED");
             engine.Error += (sender, e) => Print("engine", $"ERROR: {e.Exception.Message} (error: {e.IsError}, skip job: {e.SkipJob})");
 
-            var started = DateTime.Now;
+            var before = Files(project.DataFolderPath);
             world.Director.QueueJob(world.CreateJobParameters(args[1], args.Length > 2 ? args[2] : null));
             new Thread(() => ReadCommands(world)) { IsBackground = true }.Start();
             world.Director.WaitUntilIdle(TimeSpan.FromHours(1));
 
             Print("outcome", world.Director.Records.LastOrDefault(r => r.Contains("completed") || r.Contains("stopped")) ?? "no job ended");
-            if (Directory.Exists(project.DataFolderPath))
+            foreach (var file in Files(project.DataFolderPath).Except(before).OrderBy(f => f))
             {
-                foreach (var file in Directory.GetFiles(project.DataFolderPath, "*", SearchOption.AllDirectories)
-                             .Where(f => File.GetLastWriteTime(f) >= started).OrderBy(f => f))
-                {
-                    Print("file written", $"{file} ({new FileInfo(file).Length} bytes)");
-                }
+                Print("file written", file);
             }
             return 0;
+        }
+
+        private static string[] Files(string folder)
+        {
+            return Directory.Exists(folder)
+                ? Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(f => $"{f} ({new FileInfo(f).Length} bytes, {File.GetLastWriteTimeUtc(f):HH:mm:ss.fff})").ToArray()
+                : new string[0];
         }
 
         private static void ReadCommands(HostWorld world)
