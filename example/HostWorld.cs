@@ -57,7 +57,7 @@ namespace MeaHost
             Locator.Register<ISemTileLayerListService>(TileLayerList);
             Locator.Register<IAcquisitionManager>(AcquisitionManager);
 
-            Engine = MeaPlugin.Start(Locator);
+            Plugin = new MeaPlugin(Locator);
         }
 
         public ProjectFile Project { get; }
@@ -71,7 +71,8 @@ namespace MeaHost
         public SemTileLayerManager TileLayerManager { get; }
         public SemTileLayerListService TileLayerList { get; } = new SemTileLayerListService();
         public AcquisitionManager AcquisitionManager { get; }
-        public MapsJobEngineAdapter Engine { get; }
+        public MeaPlugin Plugin { get; }
+        public MapsJobEngineAdapter Engine => Plugin.Engine;
 
         public TileLayer Layer(string name)
         {

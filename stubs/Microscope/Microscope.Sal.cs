@@ -147,6 +147,9 @@ namespace Plugin.SEM.Microscope
 
     public class SalScanning : IScanning
     {
+        /// <summary>The largest scan the scan generator makes, in pixels a side.</summary>
+        public const int MaxScanPixels = 8192;
+
         private readonly SemMicroscopeManager owner;
         private readonly BeamType beamType;
 
@@ -170,6 +173,11 @@ namespace Plugin.SEM.Microscope
                 lock (owner.Sync)
                 {
                     owner.EnsureConnected();
+                    if (value.Width < 1 || value.Height < 1 || value.Width > MaxScanPixels || value.Height > MaxScanPixels)
+                    {
+                        throw new ParameterMismatchException(SemMicroscopeManager.Invariant(
+                            $"Scan resolution {value.Width}x{value.Height} is outside what the scan generator can do (1 to {MaxScanPixels} pixels a side)."));
+                    }
                     var beam = owner.Beam(beamType);
                     if (beam.Resolution.Width == value.Width && beam.Resolution.Height == value.Height)
                     {

@@ -6,11 +6,11 @@ using Plugin.SEM.Interfaces;
 namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 {
     /// <summary>
-    /// The plug-in's start: the host calls it with its service locator; the plug-in builds its job engine and hands it to the host.
+    /// The plug-in's start: the host creates it with its service locator; the plug-in builds its job engine and hands it to the host.
     /// </summary>
-    public static class MeaPlugin
+    public class MeaPlugin
     {
-        public static MapsJobEngineAdapter Start(IServiceLocator services)
+        public MeaPlugin(IServiceLocator services)
         {
             var maps = new MapsInteroperability(services);
             var microscope = services.GetService<ISemMicroscopeManager>();
@@ -19,16 +19,19 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
             var synchronizer = services.GetService<ISemParametersSynchronizer>();
             var storageSettings = new DataStorageSettings(maps.ConfigurationProvider.DataFolder);
 
-            var jobTools = new JobTools(maps, synchronizer, microscope, maps.LayersManagerService, settings,
+            JobTools = new JobTools(maps, synchronizer, microscope, maps.LayersManagerService, settings,
                 services.GetService<IAcquisitionManager>(), projectHelper, storageSettings, new DataStorage(storageSettings),
                 services.GetService<IFocalReferencePlaneService>(), services.GetService<ITimeEstimator>(),
                 services.GetService<IJobEstimationStatisticsService>());
-            jobTools.JobsFactory = new JobFactory(maps, microscope, maps.LayersManagerService, settings, projectHelper, jobTools,
+            JobTools.JobsFactory = new JobFactory(maps, microscope, maps.LayersManagerService, settings, projectHelper, JobTools,
                 services.GetService<ISemTileLayerManager>(), services.GetService<ISemTileLayerListService>());
 
-            var engine = new MapsJobEngineAdapter(services, jobTools, microscope, synchronizer, projectHelper);
-            services.GetService<IAcquisitionJobDirector>().RegisterEngine(engine);
-            return engine;
+            Engine = new MapsJobEngineAdapter(services, JobTools, microscope, synchronizer, projectHelper);
+            services.GetService<IAcquisitionJobDirector>().RegisterEngine(Engine);
         }
+
+        public JobTools JobTools { get; }
+
+        public MapsJobEngineAdapter Engine { get; }
     }
 }
