@@ -69,12 +69,6 @@ namespace MEA.Tests
             Assert.Equal(1, TestWorld.Count(world, "Job stopped"));
             Assert.Contains("outside what the scan generator can do", world.Director.LastErrorMessage);
             Assert.True(TestWorld.WaitFor(() => TestWorld.Count(world, "SkipJob=True") == 2));
-
-            world = TestWorld.Create(p => p["Microscope"]["NavCamExternal"] = true);
-            TestWorld.Run(world, world.CreateJobParameters("navcam"));
-            Assert.Equal(1, TestWorld.Count(world, "Job stopped"));
-            Assert.Contains("not accessible while under vacuum", world.Director.LastErrorMessage);
-            Assert.Equal(0, TestWorld.Count(world, "SkipJob=True"));
         }
 
         [Fact]

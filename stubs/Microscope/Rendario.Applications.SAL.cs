@@ -20,9 +20,12 @@ namespace Rendario.Applications.SAL
         public int Height { get; }
     }
 
+    /// <summary>The navigation camera, and the electron detectors a quad can name in the project file (secondary, backscattered).</summary>
     public enum DetectorType
     {
         NavCam,
+        SE,
+        BSE,
     }
 
     public class ParameterMismatchException : Exception
