@@ -46,6 +46,7 @@ namespace MeaHost
             var timeEstimator = new TimeEstimator(ProjectHelper);
             TileLayerManager = new SemTileLayerManager(ProjectHelper, timeEstimator, () => Microscope.IsConnected);
             AcquisitionManager = new AcquisitionManager(Microscope);
+            Microscope.IsConnectedChanged += (sender, e) => TileLayerManager.NotifyAcquisitionConditionChanged();
 
             Locator.Register<ISemMicroscopeManager>(Microscope);
             Locator.Register<ISemSettingsService>(settings);

@@ -449,10 +449,11 @@ namespace Common.SimpleImageProcessing
             return new AdornedImage(new RawImage(width, height, pixels), metadata);
         }
 
-        // The image scaled to the given width, keeping its aspect ratio.
+        // The image scaled to the given width (a copy when it is not wider), keeping its aspect ratio.
         public static AdornedImage MakeThumbNail(AdornedImage image, int width)
         {
             var size = image.Image.Size;
+            width = Math.Min(width, size.Width);
             var height = Math.Max(1, (int)Math.Round((double)size.Height * width / Math.Max(1, size.Width)));
             return Scale(image, width, height);
         }

@@ -176,9 +176,12 @@ namespace Plugin.SEM.Autofunctions
                 Context.ImageShift ?? new BeamShiftXYCorrection(0, 0), Quad, Beam);
         }
 
+        /// <summary>Sets the optics the autofunction tunes; the beam shift (image shift and drift corrections) stays as it is.</summary>
         protected void WriteOptics(AbsoluteOpticalSettings settings)
         {
-            Context.AcquisitionManager.SetSemEnergyLevelOpticalSettings(settings, Beam, Quad);
+            var optics = (AbsoluteOpticalSettings)settings.Clone();
+            optics.ImageShift = null;
+            Context.AcquisitionManager.SetSemEnergyLevelOpticalSettings(optics, Beam, Quad);
         }
 
         private void TryRestore()

@@ -18,6 +18,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
             var projectHelper = services.GetService<ISemProjectHelper>();
             var synchronizer = services.GetService<ISemParametersSynchronizer>();
             var storageSettings = new DataStorageSettings(maps.ConfigurationProvider.DataFolder);
+            Helpers.PythonScanning.SemProjectHelper = projectHelper;
 
             JobTools = new JobTools(maps, synchronizer, microscope, maps.LayersManagerService, settings,
                 services.GetService<IAcquisitionManager>(), projectHelper, storageSettings, new DataStorage(storageSettings),
