@@ -154,7 +154,7 @@ namespace MeaHost
                 case "illustration":
                     var illustration = new ReadIllustrationImageJobParameters(layer.Guid)
                     {
-                        Tileset = tileset, Autofunctions = parameters.AutofunctionsDefinitions
+                        Tileset = tileset, Autofunctions = parameters.AutofunctionsDefinitions, SendEnergySettings = true
                     };
                     illustration.ListOfEnergyIndexesToCreateIllustrationImages.AddRange(Enumerable.Range(0, energies.NumberOfEnergies));
                     return illustration;

@@ -14,8 +14,8 @@ namespace MEA.Tests
         public void StartedJobRunsToCompletionWithAutoZeroBeamShiftOffMeanwhile()
         {
             var world = TestWorld.Create();
-            var states = new List<JobState>();
-            world.Engine.StateChanged += (s, e) => states.Add(world.Engine.State);
+            var states = new System.Collections.Concurrent.ConcurrentQueue<JobState>(); // the engine reports its last states after the director is idle
+            world.Engine.StateChanged += (s, e) => states.Enqueue(world.Engine.State);
 
             TestWorld.Run(world, world.CreateJobParameters("snapshot"));
 

@@ -2,8 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
+using AutoFunctionLibrarySem.Infrastructure.Logging;
 using AutoFunctionLibrarySem.Interfaces.Settings;
 using Common.SimpleImageProcessing;
 using Maps.LoggingService;
@@ -128,7 +128,7 @@ namespace Plugin.SEM.Autofunctions
                 throw new InvalidOperationException($"the microscope returned no image on quad {Quad}");
             }
             imagesGrabbed++;
-            SaveDiagnostics(image, label);
+            LogImage(image, label);
             CheckAbort();
             return image;
         }
@@ -193,23 +193,10 @@ namespace Plugin.SEM.Autofunctions
             }
         }
 
-        private void SaveDiagnostics(AdornedImage image, string label)
+        // The library's log carries each grabbed image; whoever listens saves it (the autofunctions job, when the settings ask).
+        private void LogImage(AdornedImage image, string label)
         {
-            var dir = Context.DiagnosticsDirectory;
-            if (string.IsNullOrEmpty(dir) || Context.SettingsService?.Settings?.AFLib_SaveDiagnosticsImages != true)
-            {
-                return;
-            }
-            try
-            {
-                Directory.CreateDirectory(dir);
-                var name = string.Format(CultureInfo.InvariantCulture, "img_{0:000}_{1}.tif", imagesGrabbed, label);
-                ImageIO.Save(image, Path.Combine(dir, name));
-            }
-            catch (Exception e)
-            {
-                Log.Warning(this, "Could not save a diagnostics image", e);
-            }
+            Logger.Log(Severity.Info, string.Format(CultureInfo.InvariantCulture, "{0:000}_{1}", imagesGrabbed, label), image);
         }
 
         protected static string Invariant(string format, params object[] args)

@@ -309,7 +309,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM
                     }
                     else if (job.Result.Status == JobResultsEnum.Failed)
                     {
-                        this.OnError(job.Exception);
+                        this.OnError(job.Exception ?? new Exception((job.Result.Info as AutofunctionsJobResultInfo)?.Message ?? $"Job '{job.Name}' failed."));
                     }
                     else
                     {
