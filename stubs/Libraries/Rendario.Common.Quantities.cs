@@ -90,4 +90,34 @@ namespace Rendario.Common.Quantities
         Radians,
         Degrees
     }
+
+    public struct Voltage
+    {
+        public Voltage(double volts)
+        {
+            RawValue = volts;
+        }
+
+        public double RawValue { get; }
+
+        public override string ToString()
+        {
+            return RawValue.ToString("G6", CultureInfo.InvariantCulture) + " V";
+        }
+    }
+
+    public struct Current
+    {
+        public Current(double amperes)
+        {
+            RawValue = amperes;
+        }
+
+        public double RawValue { get; }
+
+        public override string ToString()
+        {
+            return RawValue.ToString("G6", CultureInfo.InvariantCulture) + " A";
+        }
+    }
 }
