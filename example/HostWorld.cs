@@ -96,12 +96,18 @@ namespace MeaHost
             }
             if (job == "sbfi")
             {
+                var jobGuids = new List<Guid>();
                 foreach (var tileLayer in TileLayers)
                 {
                     var acquisition = ProjectHelper.GetTilesetParameters(tileLayer);
-                    TileLayerList.Add(new SemTilelayerAcquisitionJobParameters(tileLayer, TileLayerManager, acquisition), acquisition);
+                    var tileLayerJob = new SemTilelayerAcquisitionJobParameters(tileLayer, TileLayerManager, acquisition);
+                    TileLayerList.Add(tileLayerJob, acquisition);
+                    jobGuids.Add(tileLayerJob.Guid);
                 }
-                return new SbfiJobParameters(Microscope, ProjectHelper, TileLayerManager, TileLayerList);
+                return new SbfiJobParameters(Microscope, ProjectHelper, TileLayerManager, TileLayerList)
+                {
+                    ListTileLayersGuids = TileLayers.Select(l => l.Guid).ToList(), ListTileLayersJobParsGuids = jobGuids
+                };
             }
 
             var layer = Layer(layerName);

@@ -54,7 +54,14 @@ namespace MeaHost
             engine.Error += (sender, e) => Print("engine", $"ERROR: {e.Exception.Message} (error: {e.IsError}, skip job: {e.SkipJob})");
 
             var before = Files(project.DataFolderPath);
-            world.Director.QueueJob(world.CreateJobParameters(args[1], args.Length > 2 ? args[2] : null));
+            var parameters = world.CreateJobParameters(args[1], args.Length > 2 ? args[2] : null);
+            if (parameters is Maps.Plugins.Data.Job.JobBase job)
+            {
+                var size = job.EstimateDataSpaceNeededAsync(CancellationToken.None).Result;
+                Print("job", $"{job.DisplayName}: can be started {job.CanBeStarted}, error: {job.ErrorMessage ?? "none"}, warning: {job.WarningMessage ?? "none"}, "
+                    + $"data size {size.Expected} bytes expected ({size.Minimum} - {size.Maximum})");
+            }
+            world.Director.QueueJob(parameters);
             new Thread(() => ReadCommands(world)) { IsBackground = true }.Start();
             world.Director.WaitUntilIdle(TimeSpan.FromHours(1));
 

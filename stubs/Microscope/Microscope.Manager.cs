@@ -104,6 +104,7 @@ namespace Plugin.SEM.Microscope
             }
             Record("microscope: " + (connected ? "connected" : "disconnected"));
             IsConnectedChanged?.Invoke(this, EventArgs.Empty);
+            ((MicrotomeSlicer)Slicer).OnConnectionChanged();
         }
 
         // ----- ISemMicroscopeManager -----

@@ -75,6 +75,21 @@ namespace Plugin.SEM.Microscope
 
         public event EventHandler<bool> ReadyForSBFIChanged;
 
+        /// <summary>A ready microtome is ready only while the microscope is connected: its readiness changes with the connection.</summary>
+        internal void OnConnectionChanged()
+        {
+            bool isReady;
+            lock (owner.Sync)
+            {
+                if (!ready)
+                {
+                    return;
+                }
+                isReady = owner.IsConnected;
+            }
+            ReadyForSBFIChanged?.Invoke(this, isReady);
+        }
+
         public bool IsSlicerReadyForSBFI(ref string errorReason)
         {
             lock (owner.Sync)
