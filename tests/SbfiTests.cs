@@ -148,7 +148,8 @@ namespace MEA.Tests
                 Expect(sbfi, "Sample plane cannot be set.");
                 stage.SetSamplePlane(false, 0);
                 microscope.SetConnected(false);
-                Expect(sbfi, "Cannot retrieve tilt values from stage." + Environment.NewLine + "The microscope is not connected.");
+                Expect(sbfi, "Cannot retrieve tilt values from stage." + Environment.NewLine + "The microscope is not connected."
+                    + Environment.NewLine + "Some of the SBFI sub jobs has an error.");
                 microscope.SetConnected(true);
                 slicer.SetReadyForSbfi(false, "The knife is not homed.");
                 Expect(sbfi, "The knife is not homed.");
