@@ -279,7 +279,12 @@ namespace Plugin.SEM.Autofunctions
                 }
             }
             var loaded = storage?.LoadAligningImage(Prefix(position), tilesetName, energyIndex);
-            return loaded == null ? null : new Entry { Image = loaded };
+            if (loaded == null)
+            {
+                return null;
+            }
+            var metadata = loaded.Metadata;
+            return new Entry { Image = loaded, Hfw = metadata != null && metadata.HasPixelSize ? metadata.PixelSizeX * loaded.Image.Size.Width : (double?)null };
         }
 
         public void Put(DataStorage storage, Guid tileLayerGuid, string tilesetName, AcquisitionPosition position, int energyIndex,
