@@ -32,9 +32,9 @@ namespace MeaHost
             world.Director.Recorded += text => Print("host", text);
             world.Dialogs.Recorded += text => Print("dialog", text);
             world.TileLayers.ForEach(layer => layer.Recorded += text => Print(layer.DisplayName, text));
-            world.Microscope.Recorded += (sender, text) => Print("microscope", text);
-            world.AcquisitionManager.Recorded += (sender, text) => Print("acquisition", text);
-            world.Synchronizer.Recorded += (sender, text) => Print("to host UI", text);
+            world.Microscope.Recorded += text => Print("microscope", text);
+            world.AcquisitionManager.Recorded += text => Print("acquisition", text);
+            world.Synchronizer.Recorded += text => Print("to host UI", text);
             AutofunctionRecords.Added += (sender, record) => Print("autofunction", record.ToString());
 
             var engine = world.Engine;

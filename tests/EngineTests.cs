@@ -80,7 +80,7 @@ namespace MEA.Tests
             var activeDuringJob = false;
             var postActions = new List<bool>();
             tools.CurrentJobChanged += (s, e) => changes++;
-            world.Microscope.Recorded += (s, text) => activeDuringJob |= text.Contains("imaging: grab") && tools.IsSomeJobActive;
+            world.Microscope.Recorded += text => activeDuringJob |= text.Contains("imaging: grab") && tools.IsSomeJobActive;
 
             tools.EnqueueAndStartSingleJob((Plugin.SEM.Interfaces.ISemJobParameters)world.CreateJobParameters("snapshot"),
                 () => postActions.Add(tools.IsSomeJobActive));
@@ -98,7 +98,7 @@ namespace MEA.Tests
         private static void StopAtFirst(MeaHost.HostWorld world, string record, Action action)
         {
             var done = 0;
-            world.Microscope.Recorded += (s, text) =>
+            world.Microscope.Recorded += text =>
             {
                 if (text.Contains(record) && System.Threading.Interlocked.Exchange(ref done, 1) == 0)
                 {

@@ -56,7 +56,7 @@ namespace MEA.Tests
             // The chamber is pumped once the navigation camera is in place: the grab fails inside the job.
             world = TestWorld.Create(p => { p["Microscope"]["NavCamExternal"] = true; p["Microscope"]["VacuumPumped"] = false; });
             var chamber = (SemVacuumChamber)world.Microscope.VacuumChamber;
-            world.Microscope.Recorded += (s, text) =>
+            world.Microscope.Recorded += text =>
             {
                 if (text.Contains("sight position of the IR beam"))
                 {
@@ -120,7 +120,7 @@ namespace MEA.Tests
             var layer = world.Layer("Layer B");
             var before = layer.Permissions;
             var whileGrabbing = before;
-            world.Microscope.Recorded += (s, text) => whileGrabbing = text.StartsWith("imaging: grab") ? layer.Permissions : whileGrabbing;
+            world.Microscope.Recorded += text => whileGrabbing = text.StartsWith("imaging: grab") ? layer.Permissions : whileGrabbing;
             TestWorld.Run(world, world.CreateJobParameters("preview", "Layer B"));
 
             Assert.Equal(1, TestWorld.Count(world, "Job completed"));

@@ -32,8 +32,8 @@ namespace MEA.Tests
             var round = world.TileLayers.Sum(l => estimator.EstimateTotalTilesetAcquisitionTime(l.Guid)) + estimator.EstimateCuttingTime()
                 + estimator.EstimateDebrisDetection() + estimator.EstimateDebrisRemoval();
             double afterFirstCut = -1, afterFirstRound = -1;
-            world.Synchronizer.Recorded += (s, text) => afterFirstCut = text == "Cut index: 1 slices performed" ? world.Engine.Progress : afterFirstCut;
-            world.Synchronizer.Recorded += (s, text) => afterFirstRound = text == "Current slice: 2" ? world.Engine.Progress : afterFirstRound;
+            world.Synchronizer.Recorded += text => afterFirstCut = text == "Cut index: 1 slices performed" ? world.Engine.Progress : afterFirstCut;
+            world.Synchronizer.Recorded += text => afterFirstRound = text == "Current slice: 2" ? world.Engine.Progress : afterFirstRound;
 
             var sbfi = (SbfiJobParameters)world.CreateJobParameters("sbfi");
             var size = await sbfi.EstimateDataSpaceNeededAsync(CancellationToken.None);
@@ -89,7 +89,7 @@ namespace MEA.Tests
             var slicer = (MicrotomeSlicer)world.Microscope.Slicer;
             var paused = false;
             var cutsBeforeLayerB = -1;
-            world.Synchronizer.Recorded += (s, text) =>
+            world.Synchronizer.Recorded += text =>
             {
                 if (text == "Refresh channels: layer Layer A" && !paused)
                 {

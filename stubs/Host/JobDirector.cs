@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Maps.Common.PerseusBase;
 using Maps.Plugins.Data.Job;
+using Maps.Plugins.Data;
 
 namespace Maps.Plugins.Interfaces.Services
 {
@@ -14,12 +15,11 @@ namespace Maps.Plugins.Interfaces.Services
     /// queue (IsPreempting true while it runs and until the next job starts); queued jobs run in order.
     /// Every event is kept in Records and passed to Recorded.
     /// </summary>
-    public class JobDirector : IAcquisitionJobDirector
+    public class JobDirector : Recorder, IAcquisitionJobDirector
     {
         private readonly object sync = new object();
         private readonly List<IJobEngine> engines = new List<IJobEngine>();
         private readonly LinkedList<Entry> queue = new LinkedList<Entry>();
-        private readonly List<string> records = new List<string>();
         private IJob currentJob;
         private IJobEngine currentEngine;
         private bool currentJobEnded;
@@ -32,7 +32,6 @@ namespace Maps.Plugins.Interfaces.Services
         public event EventHandler<JobEventArgs> JobStopped;
         public event EventHandler<JobEventArgs> JobDequeued;
         public event EventHandler CurrentJobChanged;
-        public event Action<string> Recorded;
 
         public IJob CurrentJob
         {
@@ -42,11 +41,6 @@ namespace Maps.Plugins.Interfaces.Services
         public bool IsPreempting
         {
             get { lock (sync) { return isPreempting; } }
-        }
-
-        public IReadOnlyList<string> Records
-        {
-            get { lock (sync) { return records.ToArray(); } }
         }
 
         /// <summary>Message of the last error an engine reported (null when none).</summary>
@@ -326,16 +320,6 @@ namespace Maps.Plugins.Interfaces.Services
             var displayName = (job as JobBase)?.DisplayName;
             var typeName = job?.GetType().Name ?? "null";
             return string.IsNullOrEmpty(displayName) ? typeName : $"{typeName} '{displayName}'";
-        }
-
-        private void Record(string record)
-        {
-            lock (sync)
-            {
-                records.Add(record);
-            }
-
-            Recorded?.Invoke(record);
         }
 
         private sealed class Entry

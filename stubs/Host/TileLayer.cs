@@ -13,10 +13,9 @@ using Rendario.Common.Quantities;
 namespace Maps.Plugins.Interfaces
 {
     /// <summary>A tile layer built from the project file; records permission, tile queue and acquisition changes.</summary>
-    public class TileLayer : ITileLayer, INotifyPropertyChanged
+    public class TileLayer : Recorder, ITileLayer, INotifyPropertyChanged
     {
         private readonly object sync = new object();
-        private readonly List<string> records = new List<string>();
         private string displayName;
         private LayerPermission permissions = LayerPermission.ReadTransfer | LayerPermission.ReadProcess | LayerPermission.WriteData
             | LayerPermission.Context | LayerPermission.Rename | LayerPermission.Delete | LayerPermission.DuplicateWithMea;
@@ -54,12 +53,6 @@ namespace Maps.Plugins.Interfaces
 
         public event PropertyChangedEventHandler PropertyChanged;
         public event EventHandler<string> DataSizeParameterChanged;
-        public event Action<string> Recorded;
-
-        public IReadOnlyList<string> Records
-        {
-            get { lock (sync) { return records.ToArray(); } }
-        }
 
         public Guid Guid { get; }
 
@@ -165,16 +158,6 @@ namespace Maps.Plugins.Interfaces
         private void OnPropertyChanged([CallerMemberName] string name = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-        }
-
-        private void Record(string record)
-        {
-            lock (sync)
-            {
-                records.Add(record);
-            }
-
-            Recorded?.Invoke(record);
         }
     }
 

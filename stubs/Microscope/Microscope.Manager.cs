@@ -18,11 +18,9 @@ namespace Plugin.SEM.Microscope
     /// receives. Every call that changes something is recorded (<see cref="Records"/>, <see cref="Recorded"/>).
     /// Images are computed from the state over one synthetic sample.
     /// </summary>
-    public class SemMicroscopeManager : ISemMicroscopeManager
+    public class SemMicroscopeManager : Recorder, ISemMicroscopeManager
     {
         internal readonly object Sync = new object();
-        private readonly object recordsSync = new object();
-        private readonly List<string> records = new List<string>();
 
         internal readonly MicroscopeData Data;
         internal readonly SyntheticSample Sample;
@@ -71,21 +69,6 @@ namespace Plugin.SEM.Microscope
         }
 
         // ----- What the example reads -----
-
-        /// <summary>Everything the microscope received that changed something, oldest first (a copy).</summary>
-        public IReadOnlyList<string> Records
-        {
-            get
-            {
-                lock (recordsSync)
-                {
-                    return records.ToList();
-                }
-            }
-        }
-
-        /// <summary>Raised on the caller's thread for each new record.</summary>
-        public event EventHandler<string> Recorded;
 
         /// <summary>Number of images computed so far.</summary>
         public int GrabCount { get; internal set; }
@@ -422,15 +405,6 @@ namespace Plugin.SEM.Microscope
                 new ScanResolution(1536, 1024), new ScanResolution(2048, 1768), new ScanResolution(3072, 2048),
                 new ScanResolution(4096, 3536), new ScanResolution(6144, 4096),
             };
-        }
-
-        internal void Record(string entry)
-        {
-            lock (recordsSync)
-            {
-                records.Add(entry);
-            }
-            Recorded?.Invoke(this, entry);
         }
 
         internal static Pair<double> Pair2(double[] values)

@@ -109,13 +109,7 @@ namespace Maps.Plugins.Data
     public class SemTileListData
     {
         public Guid Guid { get; set; }
-        public List<TileIndexPair> Tiles { get; set; } = new List<TileIndexPair>();
-    }
-
-    public class TileIndexPair
-    {
-        public int Column { get; set; }
-        public int Row { get; set; }
+        public List<TileIndexData> Tiles { get; set; } = new List<TileIndexData>();
     }
 
     public class SemTileCorrectionData

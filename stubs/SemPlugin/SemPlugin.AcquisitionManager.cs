@@ -6,32 +6,18 @@ using System.Linq;
 using Plugin.SEM.Interfaces.DataStructures;
 using Rendario.Common.Metadata;
 using Rendario.Common.Quantities;
+using Maps.Plugins.Data;
 
 namespace Plugin.SEM.Interfaces
 {
     /// <summary>Optical settings go to the microscope (image shift as beam shift) and are read back from it.</summary>
-    public class AcquisitionManager : IAcquisitionManager
+    public class AcquisitionManager : Recorder, IAcquisitionManager
     {
         private readonly ISemMicroscopeManager microscopeManager;
-        private readonly List<string> records = new List<string>();
 
         public AcquisitionManager(ISemMicroscopeManager microscopeManager)
         {
             this.microscopeManager = microscopeManager;
-        }
-
-        /// <summary>Raised with each new record.</summary>
-        public event EventHandler<string> Recorded;
-
-        public IReadOnlyList<string> Records
-        {
-            get
-            {
-                lock (records)
-                {
-                    return records.ToList();
-                }
-            }
         }
 
         public void SetSemEnergyLevelOpticalSettings(AbsoluteOpticalSettings opticalSettings, BeamType beamType, int quadIndex)
@@ -75,12 +61,7 @@ namespace Plugin.SEM.Interfaces
 
         private void Record(string format, params object[] args)
         {
-            var text = string.Format(CultureInfo.InvariantCulture, format, args);
-            lock (records)
-            {
-                records.Add(text);
-            }
-            Recorded?.Invoke(this, text);
+            base.Record(string.Format(CultureInfo.InvariantCulture, format, args));
         }
     }
 }

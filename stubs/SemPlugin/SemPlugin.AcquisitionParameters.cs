@@ -279,7 +279,7 @@ namespace Plugin.SEM.Interfaces
         public SelectedTileList(SemTileListData data)
         {
             Guid = data.Guid;
-            SelectedTiles = (data.Tiles ?? new List<TileIndexPair>()).Select(t => new TileCoord { Column = t.Column, Row = t.Row }).ToList();
+            SelectedTiles = (data.Tiles ?? new List<TileIndexData>()).Select(t => new TileCoord { Column = t.Column, Row = t.Row }).ToList();
         }
 
         public Guid Guid { get; }

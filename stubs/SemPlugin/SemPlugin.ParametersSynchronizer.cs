@@ -10,32 +10,17 @@ using Plugin.SEM.Interfaces.DataStructures;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.SEM.Interfaces;
 using Rendario.Common.Metadata;
+using Maps.Plugins.Data;
 
 namespace Plugin.SEM.Interfaces
 {
-    public class SemParametersSynchronizer : ISemParametersSynchronizer
+    public class SemParametersSynchronizer : Recorder, ISemParametersSynchronizer
     {
         private readonly ISemProjectHelper projectHelper;
-        private readonly List<string> records = new List<string>();
 
         public SemParametersSynchronizer(ISemProjectHelper projectHelper)
         {
             this.projectHelper = projectHelper;
-        }
-
-        /// <summary>Raised with each new record (on the job's thread).</summary>
-        public event EventHandler<string> Recorded;
-
-        /// <summary>A copy of everything received so far, oldest first.</summary>
-        public IReadOnlyList<string> Records
-        {
-            get
-            {
-                lock (records)
-                {
-                    return records.ToList();
-                }
-            }
         }
 
         public SemPluginState State { get; private set; }
@@ -224,12 +209,7 @@ namespace Plugin.SEM.Interfaces
 
         private void Record(string format, params object[] args)
         {
-            var text = string.Format(CultureInfo.InvariantCulture, format, args);
-            lock (records)
-            {
-                records.Add(text);
-            }
-            Recorded?.Invoke(this, text);
+            base.Record(string.Format(CultureInfo.InvariantCulture, format, args));
         }
     }
 }
