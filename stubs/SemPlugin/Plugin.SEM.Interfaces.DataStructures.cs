@@ -296,12 +296,6 @@ namespace Plugin.SEM.Interfaces.DataStructures
 
     public class StageXYCorrection
     {
-        public StageXYCorrection(double deltaX, double deltaY)
-        {
-            DeltaX = deltaX;
-            DeltaY = deltaY;
-        }
-
         public StageXYCorrection(Pair<double> shift)
         {
             if (shift != null)
@@ -320,11 +314,6 @@ namespace Plugin.SEM.Interfaces.DataStructures
             double cos = Math.Cos(angle);
             double sin = Math.Sin(angle);
             return new BeamShiftXYCorrection(cos * DeltaX + sin * DeltaY, -sin * DeltaX + cos * DeltaY);
-        }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "[{0}; {1}]", DeltaX, DeltaY);
         }
     }
 
