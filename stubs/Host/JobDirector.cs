@@ -11,8 +11,9 @@ using Maps.Plugins.Data;
 namespace Maps.Plugins.Interfaces.Services
 {
     /// <summary>
-    /// Runs one job at a time on the first registered engine that can serve it. A preempted job runs ahead of the
-    /// queue (IsPreempting true while it runs and until the next job starts); queued jobs run in order.
+    /// Runs one job at a time on the first registered engine that can serve it; a job whose CanBeStarted is false is
+    /// not started but stopped. A preempted job runs ahead of the queue (IsPreempting true while it runs and until
+    /// the next job starts; Completed is raised when it completes); queued jobs run in order.
     /// Every event is kept in Records and passed to Recorded.
     /// </summary>
     public class JobDirector : Recorder, IAcquisitionJobDirector
@@ -141,6 +142,13 @@ namespace Maps.Plugins.Interfaces.Services
             }
 
             var job = entry.Job;
+            if (job is JobBase parameters && !parameters.CanBeStarted)
+            {
+                Record($"Job cannot be started: {Name(job)}: {parameters.ErrorMessage}");
+                EndJob(job, false);
+                return;
+            }
+
             Record($"Job started: {Name(job)}{(entry.Preempt ? " (preempting)" : string.Empty)}");
             Raise("CurrentJobChanged", () => CurrentJobChanged?.Invoke(this, EventArgs.Empty));
 
@@ -254,15 +262,16 @@ namespace Maps.Plugins.Interfaces.Services
 
             Raise("CurrentJobChanged", () => CurrentJobChanged?.Invoke(this, EventArgs.Empty));
 
-            bool queueEmpty;
+            bool queueEmpty, preemptedCompleted;
             lock (sync)
             {
                 queueEmpty = queue.Count == 0;
+                preemptedCompleted = completed && isPreempting;
             }
 
-            if (queueEmpty)
+            if (queueEmpty || preemptedCompleted)
             {
-                Record("All jobs done");
+                Record(queueEmpty ? "All jobs done" : "Preempted job done");
                 Raise("Completed", () => Completed?.Invoke(this, EventArgs.Empty));
             }
 

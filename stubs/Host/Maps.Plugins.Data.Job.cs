@@ -12,7 +12,7 @@ namespace Maps.Plugins.Data.Job
     public abstract class JobBase : INotifyPropertyChanged
     {
         private string displayName;
-        private bool canBeStarted;
+        private bool canBeStarted = true;
         private string errorMessage;
         private string warningMessage;
         private bool isScheduled;
