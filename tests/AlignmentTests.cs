@@ -88,6 +88,9 @@ namespace MEA.Tests
             var images = Files(world).Where(f => Path.GetFileName(f).StartsWith("img_")).ToList();
             Assert.Equal(AutofunctionRecords.All.Sum(r => r.ImagesGrabbed), images.Count);
             Assert.Equal(AutofunctionRecords.All[1].ImagesGrabbed, images.Count(f => f.Contains("04_Focus")));
+            // each autofunction is given its own diagnostics folder
+            Assert.Equal(images.Select(Path.GetDirectoryName).Distinct().OrderBy(f => f),
+                Directory.GetDirectories(world.Project.DataFolderPath, "??_*", SearchOption.AllDirectories).OrderBy(f => f));
         }
 
         [Fact]
@@ -101,8 +104,11 @@ namespace MEA.Tests
                 p["TileLayers"][0]["TilePixelHeight"] = 384;
                 p["TileLayers"][0]["Autofunctions"] = JArray.Parse("[{ Name: 'Focus', Full: true }]");
             });
-            TestWorld.Run(world, world.CreateJobParameters("autofunctions"));
+            var job = (AutofunctionsJobParameters)world.CreateJobParameters("autofunctions");
+            var workingDistance = job.WorkOpticalSettings.WD;
+            TestWorld.Run(world, job);
             Assert.Equal(1, TestWorld.Count(world, "Job stopped"));
+            Assert.Equal(workingDistance, job.WorkOpticalSettings.WD); // a failed autofunction's settings are not taken
             Assert.Equal("Failed autofunctions: Focus", world.Director.LastErrorMessage);
             Assert.EndsWith("-> 4.15000 mm", world.Microscope.Records.Last(r => r.StartsWith("working distance")));
 
@@ -186,7 +192,7 @@ namespace MEA.Tests
             return world.Synchronizer.Records.Where(r => r.StartsWith("Energy settings")).ToList();
         }
 
-        private static IEnumerable<string> HighVoltages(MeaHost.HostWorld world)
+        internal static IEnumerable<string> HighVoltages(MeaHost.HostWorld world)
         {
             return world.Microscope.Records.Where(r => r.StartsWith("high voltage")).Select(r => r.Substring(r.IndexOf(' ', 14) + 1));
         }

@@ -230,6 +230,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
             if (af != null)
             {
                 SetActivityDescription($"Running {info.DisplayName} ...");
+                CurrentAFClassname = info.ClassName;
+                AFOrder = info.Order;
 
                 currentActiveAutofuncion = AutofunctionsFactory.CreateAutofunction(
                     info.ClassName, af,

@@ -11,7 +11,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs.AligningEnergies
 		public AutofunctionResult AFResult { get; set; }
 		public AbsoluteOpticalSettings OpticalSettings { get; set; }
 		public AutoFunctionInfo AutoFunctionInfo { get; set; }
-		public bool CanApplySettings => IsRun && (AFResult != AutofunctionResult.OKd || AFResult != AutofunctionResult.OKd_OutsideLimitsOrInconsistent);
+		public bool CanApplySettings => IsRun && (AFResult == AutofunctionResult.OKd || AFResult == AutofunctionResult.OKd_OutsideLimitsOrInconsistent);
 		public AutofunctionProduct(AutoFunctionInfo autoFunctionInfo)
 		{
 			AutoFunctionInfo = autoFunctionInfo;
