@@ -1,12 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using Common.SimpleImageProcessing;
+using Maps.Plugin.SEM.API;
 using MeaHost;
 using Newtonsoft.Json.Linq;
 using Plugin.SEM.Interfaces;
+using Plugin.SEM.Interfaces.Enums;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA;
 using Rendario.Imaging;
 using Rendario.Imaging.IO;
@@ -25,6 +30,8 @@ namespace MEA.Tests
             var sent = world.Synchronizer.Records.Select(r => Regex.Match(r, @"^Image: layer Layer A (tile .* plane \d+) ")).Where(m => m.Success);
             var expected = from plane in new[] { 1, 0, 2 } from tile in new[] { "0, 0", "1, 0", "1, 1", "0, 1" } select $"tile [{tile}] plane {plane}";
             Assert.Equal(expected, sent.Select(m => m.Groups[1].Value));
+            // an energy above the reference is reached from below through the reference
+            Assert.Equal(new[] { "3 -> 1.5 kV", "1.5 -> 3 kV", "3 -> 5 kV", "5 -> 3 kV" }, AlignmentTests.HighVoltages(world));
             Assert.Equal(5, Files(world, "Reference").Length);
             Assert.Empty(Files(world, "Thumbnails"));
 
@@ -179,6 +186,62 @@ namespace MEA.Tests
                 var ramp = Enumerable.Range(0, 128 * 96).Select(i => (byte)((i % 128 + i / 128) % 256));
                 Assert.All(finals, f => Assert.Equal(sequence == "Replace", ramp.SequenceEqual(AdornedImageIO.Load(f).Image.Pixels)));
                 Assert.All(finals, f => Assert.Equal(sequence == "Follow", File.Exists(f + ".scanned")));
+            }
+        }
+
+        [Fact]
+        public void AbortCancelsTheExternalActionThatIsRunning()
+        {
+            var world = TestWorld.Create();
+            var action = new ExternalAction(() => world.Engine.Abort());
+            var services = SemApi.Current.ExternalActionService;
+            SemApi.Current.ExternalActionService = action;
+            try
+            {
+                TestWorld.Run(world, world.CreateJobParameters("acquire", "Layer B"));
+            }
+            finally
+            {
+                SemApi.Current.ExternalActionService = services;
+            }
+            Assert.Equal(1, TestWorld.Count(world, "Job stopped"));
+            Assert.True(action.Cancelled);
+        }
+
+        /// <summary>An external plug-in's action before the tile set, which takes until it is cancelled (at most 10 s).</summary>
+        private class ExternalAction : IExternalActionService, IExternalAcquisitionAction
+        {
+            private readonly Action abort;
+
+            public ExternalAction(Action abort)
+            {
+                this.abort = abort;
+            }
+
+            public bool Cancelled { get; private set; }
+
+            public event EventHandler<string> CurrentActivityDescriptionChanged { add { } remove { } }
+
+            public IList<IExternalTileAcquisition> GetExternalTileAcquisitions(Guid tileSetGuid) => new List<IExternalTileAcquisition>();
+
+            public IList<IExternalAcquisitionAction> GetExternalAcquisitionActions(Guid tileSetGuid) => new List<IExternalAcquisitionAction> { this };
+
+            public void PerformTileSetPreAcquisitionAction(Guid tileSetGuid, CancellationToken cancellationToken)
+            {
+                Task.Run(abort);
+                Cancelled = cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(10));
+            }
+
+            public void PerformTileSetPostAcquisitionAction(Guid tileSetGuid, SemAcquisitionResult acquisitionResult, CancellationToken cancellationToken)
+            {
+            }
+
+            public void PerformTilePreAcquisitionAction(Guid tileSetGuid, int tileColumn, int tileRow, CancellationToken cancellationToken)
+            {
+            }
+
+            public void PerformTilePostAcquisitionAction(Guid tileSetGuid, int tileColumn, int tileRow, SemAcquisitionResult acquisitionResult, CancellationToken cancellationToken)
+            {
             }
         }
 

@@ -163,7 +163,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
                 var toHv = pars.ReferenceEnergyLevel.HV.Value;
                 var fromHv = MicroscopeManager.GetBeamHighVoltage(beamType);
 
-                if (global::Plugin.SEM.Infrastructure.Utils.AreVoltagesTheSame(fromHv, toHv) && fromHv < toHv)
+                if (!global::Plugin.SEM.Infrastructure.Utils.AreVoltagesTheSame(fromHv, toHv) && fromHv < toHv)
                 {
                     SwitchEnergy(pars.ReferenceOpticalSettings, pars.ReferenceEnergyLevel.HV.Value);
                 }
@@ -248,6 +248,14 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
         protected override void OnAbort()
         {
             MicroscopeManager.Imaging.StopAcquiring(beamType);
+            try
+            {
+                externalAcquisitionCancellationSource?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // ignore
+            }
         }
 
         protected void MoveToTileWithOrWithoutCorrection(AcquisitionPosition position, Tileset tileset)
