@@ -191,6 +191,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs
             while (true)
             {
                 ++numOfTries;
+                imageList.ForEach(image => image?.Dispose());
+                imageList.Clear();
                 if (parameters.Quads == null || parameters.Quads.Count == 0)
                 {
                     IImageDataSource dataSource = MicroscopeManager.SalMicroscope.Imaging.ImageDataSourceManager.GetDefaultImageDataSource(beamType);
@@ -219,6 +221,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs
                     : imageList.First().Image.Size.Width > 8192;
                 
                 bool tooBigImage = tooBigImageTest;
+
+                CreateAndStoreMiniImage(imageList.First(), parameters.TileInfo, 0);
 
                 // Lateral displacement detection; it must be turned off for large HFW & for large images is it meaningless
                 if (IA.DoLateralDisplacementAnalysis && !tooBigImage && parameters.UseLongTermDriftCorrection)
@@ -265,8 +269,6 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs
             }
 
             AbortionPoint();
-
-            CreateAndStoreMiniImage(imageList.First(), parameters.TileInfo, 0);
 
             return imageList;
         }
