@@ -153,6 +153,10 @@ namespace MEA.Tests
                 microscope.SetConnected(true);
                 slicer.SetReadyForSbfi(false, "The knife is not homed.");
                 Expect(sbfi, "The knife is not homed.");
+                microscope.SetConnected(false); // the microtome, not ready, does not report the change
+                Expect(sbfi, "Cannot retrieve tilt values from stage." + Environment.NewLine + "The knife is not homed."
+                    + Environment.NewLine + "Some of the SBFI sub jobs has an error.");
+                microscope.SetConnected(true);
                 slicer.SetReadyForSbfi(true);
                 PublicStates.S.PolishingIsRunning.Set(true);
                 Expect(sbfi, "Polishing usecase is running!");

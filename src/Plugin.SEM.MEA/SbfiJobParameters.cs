@@ -283,6 +283,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
                 if (!semMicroscopeManager.IsConnected)
                 {
                     connectionError = true;
+                    UpdateState();
                     return;
                 }
                 Position position = semMicroscopeManager.Stage.CurrentMechanicalPosition;
