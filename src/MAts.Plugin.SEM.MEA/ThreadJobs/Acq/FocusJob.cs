@@ -49,7 +49,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs.Acquisition
 			
 			this.JobEstimationStatisticsService.LogJobRuntime(
 				nameof(FocusJob),
-				JObject.Parse(JsonConvert.SerializeObject(parameters.FocusSettings)),
+				parameters.FocusSettings != null ? JObject.Parse(JsonConvert.SerializeObject(parameters.FocusSettings)) : new JObject(),
 				DateTime.Now - executeStartTime);
 		}
 

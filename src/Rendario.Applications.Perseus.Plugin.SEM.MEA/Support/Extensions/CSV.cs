@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;
@@ -48,24 +49,24 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
                 file.Write(delimiter);
                 file.Write(acquisitionEnd.ToString("HH:mm:ss.fff"));
                 file.Write(delimiter);
-                file.Write(shift.X);
+                file.Write(shift.X.ToString(CultureInfo.InvariantCulture));
                 file.Write(delimiter);
-                file.Write(shift.Y);
-                file.Write(delimiter);
-
-                file.Write(stagePosition.X);
-                file.Write(delimiter);
-                file.Write(stagePosition.Y);
+                file.Write(shift.Y.ToString(CultureInfo.InvariantCulture));
                 file.Write(delimiter);
 
-                file.Write(beamShift.X);
+                file.Write(stagePosition.X.ToString(CultureInfo.InvariantCulture));
                 file.Write(delimiter);
-                file.Write(beamShift.Y);
+                file.Write(stagePosition.Y.ToString(CultureInfo.InvariantCulture));
                 file.Write(delimiter);
 
-                file.Write(stagePosition.X - beamShift.X);
+                file.Write(beamShift.X.ToString(CultureInfo.InvariantCulture));
                 file.Write(delimiter);
-                file.Write(stagePosition.Y - beamShift.Y);
+                file.Write(beamShift.Y.ToString(CultureInfo.InvariantCulture));
+                file.Write(delimiter);
+
+                file.Write((stagePosition.X - beamShift.X).ToString(CultureInfo.InvariantCulture));
+                file.Write(delimiter);
+                file.Write((stagePosition.Y - beamShift.Y).ToString(CultureInfo.InvariantCulture));
                 file.Write(delimiter);
 
                 file.WriteLine();
