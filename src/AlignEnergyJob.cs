@@ -1,445 +1,349 @@
+using Rendario.Common.Quantities;
 using Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs;
+using Rendario.Imaging;
 using Maps.LoggingService;
-using Maps.Plugins.DataTypes;
-using Plugin.SEM.Interfaces.Enums;
-using Maps.Plugins.Interfaces;
-using Maps.Plugins.Interfaces.Services.JobEstimationStatisticsService;
 using Plugin.SEM.Infrastructure;
 using Plugin.SEM.Interfaces;
 using Plugin.SEM.Interfaces.DataStructures;
+using Plugin.SEM.Interfaces.Enums;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Diagnostics;
+using System.IO;
 using System.Linq;
-using System.Security.AccessControl;
-using System.Windows;
 
 namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 {
-    public class ReferenceEnergyAcquisitionJob : EnergyAcquisitionJob, ITerminatableJob
+    public class AlignEnergyJob : SemTileLayerJob
     {
-        private IJobEstimationStatisticsService JobEstimationStatisticsService => JobTools.JobEstimationStatisticsService;
+        private AligningWorkingVariables w;
+        private AutofunctionsJob currentActiveAutofuncion;
 
-        private DateTime startTime;
-        private Tileset tileset;
+        private const int maxAligningResolution = 8192; /// Align image is most of the time downsized by 0.9 (+ other factors). In case of tile are box shaped, max value of image can exceed maximum allowed value (8192).
 
-        public ReferenceEnergyAcquisitionJob()
+        public bool IsSubjob { get; set; }
+
+        private string workTag = string.Empty;
+
+        public AlignEnergyJob()
         {
-            Name = "ReferenceEnergyAcquisitionJob";
-            DisplayName = "SE Acquisition";
+            Name = "AlignEnergyJob";
+            DisplayName = "Aligning Of Single Energy";
+            IsSubjob = false;
         }
 
-        public TimeSpan PassedRunTime => DateTime.Now - startTime;
-
-        public double EstimatedTimeForSingleTile { get; private set; }
-
-        public Pair<int> CurrentTileCoord { get; private set; }
-
-        public List<Point> Tiles { get; private set; }
-
-        public bool IsInitialRun { get; private set; }
+        private AlignEnergyJobParameters AlignParameters
+        {
+            get
+            {
+                return Parameters as AlignEnergyJobParameters;
+            }
+        }
 
         protected override void Execute()
         {
-            startTime = DateTime.Now;
+            Log.Info(this, $"Execute: {AlignParameters.Tileset.TilesetParameters.Name}");
+
+            PublicStates.S.AligningOfSingleEnergyIsRunning.Set(true);
+
             base.Execute();
 
-            if (pars.Tiles.Count == 0)
+            LimitResolution();
+
+            w = AligningHelper.PrepareWorkingVariables(AlignParameters.Tileset);
+
+            if (!IsSubjob)
             {
-                SetProgress(100);
-                SetResult(JobResult.OK());
-                return;
-            }
-
-            var result = SemAcquisitionResult.Canceled;
-            try
-            {
-                SemParametersSynchronizer.RefreshChannels(pars.TileLayerGuid);
-
-                PerformExternalTileSetPreAcquisitionActions(pars.TileLayerGuid);
-                tileset = pars.Tiles.First().ParentTileset;
-
-                var overviewSettings = CreateOverviewSettings(tileset, beamType);
-
-                var energySwitchTime = TimeEstimator.EnergySwitchTime;
-                var singleStabilizeTime = TimeEstimator.EstimateSingleStabilizationTime(pars.TileLayerGuid);
-                var numberOfEnergies = pars.TotalNumberOfEnergies > 0 ? pars.TotalNumberOfEnergies : 1;
-                var singleTilesetAcquisitionTime = TimeEstimator.EstimateSingleCutTilesetAcquisitionTime(pars.TileLayerGuid, false) / numberOfEnergies;
-                var liveAligningTime = TimeEstimator.EstimateLocalAligningTime(pars.TileLayerGuid);
-                double longTermTime = 0;
-
-                double estimatedTime = singleStabilizeTime * pars.Tiles.Count + singleTilesetAcquisitionTime + liveAligningTime;
-                double estimatedTotal = estimatedTime + energySwitchTime;
-                if (CanLoadStoredImageForCut(-1 * pars.AcquireEveryNthCut))
-                {
-                    estimatedTime += singleStabilizeTime * pars.Tiles.Count;
-                    estimatedTotal += singleStabilizeTime * pars.Tiles.Count;
-                }
-                if (pars.UseLongTermDriftCorrection && pars.Tiles.Count > 1)
-                {
-                    longTermTime += singleStabilizeTime;
-                    estimatedTotal += singleStabilizeTime;
-                }
-
-                double progressPortionForEnergySwitch = (energySwitchTime / estimatedTotal * 100);
-                double timeProgressPerTile = (estimatedTime - energySwitchTime) / estimatedTotal * 100 / pars.Tiles.Count;
-                double longTermProgress = longTermTime / estimatedTotal * 100;
-                double stabilizationProgress = singleStabilizeTime / estimatedTotal * timeProgressPerTile;
-                double aligningProgress = liveAligningTime / estimatedTotal * timeProgressPerTile / pars.Tiles.Count;
-                double finalGrabProgress = timeProgressPerTile - aligningProgress - stabilizationProgress - longTermProgress;
-
-                double progress = 0.0;
-                PrepareMicroscope();
-
-                progress += progressPortionForEnergySwitch;
-                SetProgress(progress);
-
-                if (pars.UseLongTermDriftCorrection && pars.Tiles.Count > 1)
-                {
-                    AcquireTilesetOverview(tileset, overviewSettings);
-                    progress += longTermProgress;
-                }
-
-                SetProgress(progress);
-                SetQuadDetectors();
-
-                bool firstTile = false;
-                var pendingTile = pars.Tiles.ToList();
-                IsInitialRun = IsFirstTileInitialTileSpiralOut();
-                Tiles = pars.Tiles.Select(T => new Point(T.Index.X, T.Index.Y)).ToList();
-                foreach (Tile tile in pars.Tiles)
-                {
-                    CurrentTileCoord = new Pair<int>(tile.Index);
-                    EstimatedTimeForSingleTile = TimeEstimator.EstimateSingleTileAcquisitionTime(pars.TileLayerGuid);
-
-                    if (pars.EarlyTerminationSettings.TerminationConditionsMet(this))
-                    {
-                        Log.Trace(this, "Stopping job due to early termination settings.");
-
-                        DequeueRemainingTiles(pendingTile);
-
-                        break;
-                    }
-
-                    var tileMetadata = SemProjectHelper.FindTilelayer(pars.TileLayerGuid).Tiles[tile.Index.X, tile.Index.Y];
-                    if (!tileMetadata.Queued)
-                    {
-                        break;
-                    }
-                    SetActivityDescription("Processing tile Y={0}, X={1}.", tile.Index.Y, tile.Index.X);
-
-                    AbortionPoint(); // stop here if necessary
-
-                    MoveToTileWithOrWithoutCorrection(tile.Position, tile.ParentTileset);
-
-                    focusJob.SetParameters(new FocusJobParameters(tile.ParentTileset.Guid)
-                    {
-                        FocusSettings = pars.FocusJobSettings,
-                        BeamType = beamType
-                    });
-
-                    ExecuteSubjob(focusJob);
-
-                    if (!firstTile)
-                    {
-                        ExecuteOneTimeAlignments(tile, progress, aligningProgress);
-                        firstTile = true;
-                    }
-
-                    ExecuteTileAlignments(tile, progress, aligningProgress);
-                    progress += aligningProgress;
-                    SetProgress(progress);
-
-                    TileInfo tileInfo = tile.ToTileInfo(energyLevel, pars.EnergyIndex, indexOfPhysicalPlane);
-
-                    if (pars.UseLongTermDriftCorrection)
-                    {
-                        AbortionPoint();
-                        SetActivityDescription("Grabbing reference image...");
-
-                        var settings = tileSettingsCoarse;
-                        var referenceImage = MicroscopeManager.Imaging.GrabImage(beamType, settings, pars.EnergyIndex, referenceQuadIndex);
-
-                        if (SemJobHelper.SemSettingsService.Settings.Stabilization.SaveTestingImages)
-                        {
-                            DataStorage.StoreTestingTileImage(referenceImage, tileInfo);
-                        }
-
-                        for (int backShift = 1; backShift <= stabilizationSettings.ImagesToTryRegisterBackwards; backShift++)
-                        {
-                            if (backShift > 1)
-                            {
-                                Log.Warning(this, $"Trying to stabilize {backShift} images back.");
-                            }
-
-                            // take stored image from past
-                            if (CanLoadStoredImageForCut(-backShift * pars.AcquireEveryNthCut))
-                            {
-                                AbortionPoint();
-
-                                using var storedImage = DataStorage.TryLoadReferenceTileImage(tileInfo, -backShift * pars.AcquireEveryNthCut);
-                                if (storedImage == null)
-                                {
-                                    Log.Warning(this, $"Image {backShift} is not available.");
-                                    pars.RegistrationSuccessful = true;
-                                    continue;
-                                }
-
-                                Log.Trace(this, $"Registering Testing image with Reference image {indexOfPhysicalPlane + (-backShift * pars.AcquireEveryNthCut)} (between cuts).");
-                                var correctionX = RegisterImages(storedImage, referenceImage);
-
-                                if (!correctionX.Successfull)
-                                {
-                                    pars.RegistrationSuccessful = correctionX.Successfull;
-                                    continue;
-                                }
-
-                                var correctionFullResoToUse = GetCorrectionToUse(tile.ParentTileset);
-                                var newCorrection = GetCorrection(correctionX, tile);
-
-                                AcquisitionManager.ApplyCorrection_BeamShiftOnlyIfPossible(tile.Position, correctionFullResoToUse, newCorrection, beamType);
-                                ApplyCalculatedCorrection(correctionX, tile, lastCorrection: true);
-
-                                pars.RegistrationSuccessful = true;
-                                break;
-                            }
-                        }
-
-                        progress += stabilizationProgress;
-                        SetProgress(progress);
-
-                        AbortionPoint();
-                        DataStorage.StoreReferenceTileImage(referenceImage, tileInfo);
-                        referenceImage.Dispose();
-                    }
-
-                    AbortionPoint();
-
-                    SetActivityDescription("Grabbing final image...");
-
-                    var jobPars = CreateMultiQuadJobParameters(tileInfo);
-                    multiQuadGrabJob.SetParameters(jobPars);
-                    multiQuadGrabJob.SetProgressPortion(progress, progress + finalGrabProgress);
-                    ExecuteSubjob(multiQuadGrabJob);
-
-                    progress += finalGrabProgress;
-                    SetProgress(progress);
-                    AbortionPoint();
-                    pendingTile.Remove(tile);
-                }
-
-                SetProgress(100);
-
                 AbortionPoint();
-                result = SemAcquisitionResult.OK;
+                /// make sure you have a beam , if no turn the high voltage on.
+                MicroscopeManager.Imaging.SetBasicSettingsOfTilesetToMicroscope(AlignParameters.Tileset.OtherSettings, w.Quad);
+                /// Turn PBScan on
+                TurnBeamOn(AlignParameters.Tileset.OtherSettings.BeamType);
             }
-            catch (AbortException)
-            {
-                result = SemAcquisitionResult.Aborted;
-                throw;
-            }
-            catch
-            {
-                result = SemAcquisitionResult.Error;
-                throw;
-            }
-            finally
-            {
-                PerformExternalTileSetPostAcquisitionActions(pars.TileLayerGuid, result);
-            }
-            SaveTimeStatistics(DateTime.Now - startTime);
 
-            SetResult(JobResult.OK());
-        }
+            AbortionPoint();
 
-        private bool IsFirstTileInitialTileSpiralOut()
-        {
-            var tileAOrder = new TileOrdering.TileOrderCalculator().OrderTiles(tileset.TilesetParameters.Nx, tileset.TilesetParameters.Ny, AcquisitionOrder.SpiralOutward);
+            var align_order_index = w.EnergySettings.EnergyOrderingPermutation.ToList().IndexOf(AlignParameters.EnergyIndex);
 
-            return tileset.Tiles.First().Index.X == tileAOrder.First().X && tileset.Tiles.First().Index.Y == tileAOrder.First().Y;
-        }
+            workTag = string.Format("step{0}", align_order_index + 1);
 
-        private void SaveTimeStatistics(TimeSpan runtime)
-        {
-            try
-            {
-                var serializerSettings = new Newtonsoft.Json.JsonSerializerSettings { CheckAdditionalContent = true };
-                var parameters = Newtonsoft.Json.Linq.JObject.FromObject((pars, serializerSettings));
+            /// align using autofunctions
+            AlignEnergy(AlignParameters.EnergyIndex, w.EnergySettings);
 
-                parameters[nameof(pars.AcquireEveryNthCut)] = pars.AcquireEveryNthCut;
-                parameters[nameof(pars.IsLast)] = pars.IsLast;
-                parameters[nameof(pars.EnergyIndex)] = pars.EnergyIndex;
-                parameters[nameof(pars.ReferenceEnergyIndex)] = pars.ReferenceEnergyIndex;
-                parameters[nameof(pars.TilesetName)] = pars.TilesetName;
-                parameters[nameof(pars.TotalNumberOfEnergies)] = pars.TotalNumberOfEnergies;
-                parameters[nameof(pars.UseInitialCorrection)] = pars.UseInitialCorrection;
-                parameters[nameof(pars.UseLongTermDriftCorrection)] = pars.UseLongTermDriftCorrection;
-                parameters[nameof(pars.PluginGuid)] = pars.PluginGuid;
-                parameters[nameof(pars.DisplayName)] = pars.DisplayName;
-                parameters[nameof(pars.Autofunctions)] = pars.Autofunctions != null ? Newtonsoft.Json.Linq.JArray.FromObject(pars.Autofunctions) : new Newtonsoft.Json.Linq.JArray();
-                parameters[nameof(pars.AcquisitionSettings)] = pars.AcquisitionSettings != null ? Newtonsoft.Json.Linq.JObject.FromObject(pars.AcquisitionSettings) : new Newtonsoft.Json.Linq.JObject();
-                parameters[nameof(pars.CenterPosition)] = pars.CenterPosition != null ? Newtonsoft.Json.Linq.JObject.FromObject(pars.CenterPosition) : new Newtonsoft.Json.Linq.JObject();
-                parameters[nameof(pars.EarlyTerminationSettings)] = pars.EarlyTerminationSettings != null ? Newtonsoft.Json.Linq.JObject.FromObject(pars.EarlyTerminationSettings) : new Newtonsoft.Json.Linq.JObject();
-                parameters[nameof(pars.EnergyLevel)] = pars.EnergyLevel != null ? Newtonsoft.Json.Linq.JObject.FromObject(pars.EnergyLevel) : new Newtonsoft.Json.Linq.JObject();
-                parameters[nameof(pars.FocusJobSettings)] = pars.FocusJobSettings != null ? Newtonsoft.Json.Linq.JObject.FromObject(pars.FocusJobSettings) : new Newtonsoft.Json.Linq.JObject();
-                parameters[nameof(pars.LastOverviewCorrection)] = pars.LastOverviewCorrection != null ? Newtonsoft.Json.Linq.JObject.FromObject(pars.LastOverviewCorrection) : new Newtonsoft.Json.Linq.JObject();
-                parameters[nameof(pars.LongTermCorrection)] = pars.LongTermCorrection != null ? Newtonsoft.Json.Linq.JObject.FromObject(pars.LongTermCorrection) : new Newtonsoft.Json.Linq.JObject();
-                parameters[nameof(pars.OpticalSettings)] = pars.OpticalSettings != null ? Newtonsoft.Json.Linq.JObject.FromObject(pars.OpticalSettings) : new Newtonsoft.Json.Linq.JObject();
-                parameters[nameof(pars.OtherSettings)] = Newtonsoft.Json.Linq.JObject.FromObject(pars.OtherSettings);
-                parameters[nameof(pars.ReferenceEnergyLevel)] = pars.ReferenceEnergyLevel != null ? Newtonsoft.Json.Linq.JObject.FromObject(pars.ReferenceEnergyLevel) : new Newtonsoft.Json.Linq.JObject();
-                parameters[nameof(pars.ReferenceOpticalSettings)] = pars.ReferenceOpticalSettings != null ? Newtonsoft.Json.Linq.JObject.FromObject(pars.ReferenceOpticalSettings) : new Newtonsoft.Json.Linq.JObject();
-                parameters[nameof(pars.SelectedTileLists)] = Newtonsoft.Json.Linq.JArray.FromObject(pars.SelectedTileLists);
-                parameters[nameof(pars.Tiles)] = Newtonsoft.Json.Linq.JArray.FromObject(
-                    pars.Tiles.Select(tile => new { tile.AQSettings, tile.Position, LastCorrection = tile.LastCorrection })
-                );
-
-                JobEstimationStatisticsService.LogJobRuntime("ReferenceEnergyjob", parameters, runtime);
-            }
-            catch (Exception e)
-            {
-                Log.Error(this, "Failed to log ReferenceEnergyjob statistics", e);
-            }
-        }
-
-        private void DequeueRemainingTiles(List<Tile> remainingTiles)
-        {
-            var tilelayer = SemProjectHelper.FindTilelayer(pars.TileLayerGuid);
-            foreach (Tile tile in remainingTiles)
-            {
-                tilelayer.Tiles[tile.Index.X, tile.Index.Y].Queued = false;
-            }
+            SendSettingsForEnergyBackToMaps(w.EnergySettings, AlignParameters.EnergyIndex, currentActiveAutofuncion.AFresults);
         }
 
         protected override void OnAbort()
         {
             base.OnAbort();
-            focusJob?.Stop(StopType.Abort);
-        }
+            MicroscopeManager.Imaging.StopAcquiring(AlignParameters.Tileset.OtherSettings.BeamType);
 
-        private void SetQuadDetectors()
-        {
-            foreach (var quad in pars.OtherSettings.Quads)
+            if (currentActiveAutofuncion == null)
             {
-                SetActivityDescription("Setting detector settings...");
-                if (quad.Detector != null)
-                {
-                    MicroscopeManager.Imaging.SetDetector(pars.OtherSettings.BeamType, quad.Index, quad.Detector);
-                }
+                return;
             }
+
+            currentActiveAutofuncion.Stop(StopType.Abort);
+            currentActiveAutofuncion = null;
         }
 
-        private AqSetting CreateOverviewSettings(Tileset tileset, Rendario.Common.Metadata.BeamType beamType)
+        public void SetParameters(AlignEnergyJobParameters pars)
         {
-            var browseRange = MicroscopeManager.GetHfwLimits(beamType);
-            var tilesetAspectRatio = tileset.TilesetParameters.TotalVFV / tileset.TilesetParameters.TotalHFV;
-            var overviewTotalHFV = Math.Min(tileset.TilesetParameters.TotalHFV, browseRange.Max);
-            var overviewTotalVFV = overviewTotalHFV * tilesetAspectRatio;
+            Parameters = pars;
+        }
 
-            int pixelCountX = 0;
-            int pixelCountY = 0;
+        private void AlignEnergy(int energyIndex, EnergySettings aligning)
+        {
+            int retry = 1;
+            double ev = aligning.EnergyLevels[energyIndex].HV.Value;
 
-            if (tilesetAspectRatio < 1)
+            SetActivityDescription("Aligning Energy ({0:0.0} [eV])", ev);
+            STEP("  [+] Aligning Energy ({0} [eV]) ", ev);
+
+            MicroscopeManager.SetBeamHighVoltage(w.BeamType, ev);
+
+            AbsoluteOpticalSettings opt;
+
+            if (energyIndex == aligning.ReferenceEnergyIndex)
             {
-                pixelCountX = stabilizationSettings.Resolution.Width;
+                opt = (AbsoluteOpticalSettings)aligning.ReferenceEnergyOpticalSettings.Clone();
             }
             else
             {
-                pixelCountY = stabilizationSettings.Resolution.Width;
+                opt = CalculateStartingPointForAligning(aligning.Corrections[energyIndex], aligning.ReferenceEnergyOpticalSettingsHistory);
             }
 
-            var overviewSettings = AqSetting.CreateAndFillMissing(overviewTotalHFV, overviewTotalVFV, pixelCountX, pixelCountY, tileset.EnergySettings.NumberOfEnergies);
-            overviewSettings.DwellTime = stabilizationSettings.DwellTime;
-            overviewSettings.UseNumberOfFrames = true;
-            overviewSettings.ReferenceNumberOfFrames = stabilizationSettings.NumberOfFrames;
+            var workOpticalSettings = opt;
 
-            return overviewSettings;
-        }
+            /// Fill not-set values with current values from microscope
+            FillMissingColumnSettingFromMicroscope(workOpticalSettings);
 
-        private void AcquireTilesetOverview(Tileset tileset, AqSetting overviewSettings)
-        {
-            MoveToTileWithOrWithoutCorrection(pars.CenterPosition, tileset);
+            // Make a copy
+            var testingOpticalSettings = (AbsoluteOpticalSettings)workOpticalSettings.Clone();
 
-            AbortionPoint(); // stop here if necessary
+            AbortionPoint();
 
-            if (pars.UseLongTermDriftCorrection)
+            STEP("          Tile (Y={0}, X={1}) ", w.Tile.Index.Y, w.Tile.Index.X);
+            STEP("          MoveStage: [{0}] [um]", w.Tile.Position * 1e6);
+
+            AcquisitionManager.MoveViewToXY_WithOrWithoutCorrection(w.Tile.Position, testingOpticalSettings.ImageShift, true, w.BeamType);
+
+            MicroscopeManager.SetHfw(w.BeamType, new Length(w.TestingSettings.HFV));
+
+            AbortionPoint();
+
+            SetProgress(5); // report progress: curr_action=setting of work microscope settings
+
+            STEP("          SetOpticalSettings: ");
+            STEP(testingOpticalSettings.MakeInfo());
+
+            AcquisitionManager.SetSemEnergyLevelOpticalSettings(testingOpticalSettings, w.BeamType, w.Quad);
+
+            AbortionPoint();
+
+            System.Threading.Thread.Sleep(1000);
+
+            AbortionPoint();
+
+            /// Grab before alignment
+
+            if (AlignParameters.AligningType != AligningType.Fast)
             {
-                SetActivityDescription("Stabilizing...");
+                STEP("          Grab-before-autofunctions: {0}", w.TestingSettings.Info());
 
-                PlaneInfo planeInfo = tileset.ToPlaneInfo(energyLevel, pars.EnergyIndex, indexOfPhysicalPlane);
-                var overviewImage = MicroscopeManager.Imaging.GrabImageAdvanced(beamType, overviewSettings, pars.EnergyIndex, referenceQuadIndex);
+                AdornedImage ai = MicroscopeManager.Imaging.GrabImage(w.BeamType, w.TestingSettings, energyIndex, retry, w.Tile.Position.ScanRotation_Deg);
+                // save before alignment data
+                SaveTestingImage(ai, workTag, "a", energyIndex);
+                SetProgress(10); // report progress: curr_action=grab before alignment [image saved]
 
-                if (SemJobHelper.SemSettingsService.Settings.Stabilization.SaveTestingImages)
-                {
-                    DataStorage.StoreTestingOverviewImage(overviewImage, planeInfo);
-                }
-
-                for (int backShift = 1; backShift <= stabilizationSettings.ImagesToTryRegisterBackwards; backShift++)
-                {
-                    if (backShift > 1)
-                    {
-                        Log.Warning(this, $"Trying to stabilize {backShift} images back.");
-                    }
-
-                    // take stored image from past
-                    if (CanLoadStoredImageForCut(-backShift * pars.AcquireEveryNthCut))
-                    {
-                        AbortionPoint();
-
-                        // load overview from disk
-                        using var storedImage = DataStorage.TryLoadReferenceOverviewImage(planeInfo, -backShift * pars.AcquireEveryNthCut);
-
-                        if (storedImage == null)
-                        {
-                            if (backShift == stabilizationSettings.ImagesToTryRegisterBackwards)
-                            {
-                                Log.Warning(this, "Storing new reference overview image.");
-
-                                DataStorage.StoreReferenceOverviewImage(overviewImage, planeInfo);
-                            }
-
-                            Log.Warning(this, $"Image {backShift} is not available.");
-
-                            if (backShift == 0)
-                            {
-                                pars.RegistrationSuccessful = true;
-                            }
-
-                            continue;
-                        }
-                        Log.Trace(this, $"Registering overview image {indexOfPhysicalPlane + (-backShift * pars.AcquireEveryNthCut)}.");
-                        var correctionX = RegisterImages(storedImage, overviewImage);
-
-                        if (!correctionX.Successfull)
-                        {
-                            pars.RegistrationSuccessful = correctionX.Successfull;
-                            continue;
-                        }
-
-                        var correctionFullResoToUse = GetCorrectionToUse(tileset);
-                        var newCorrection = GetCorrection(correctionX);
-
-                        AcquisitionManager.ApplyCorrection_BeamShiftOnlyIfPossible(pars.CenterPosition, correctionFullResoToUse, newCorrection, beamType);
-                        ApplyCalculatedCorrection(correctionX);
-
-                        DataStorage.StoreReferenceOverviewImage(overviewImage, planeInfo);
-
-                        pars.RegistrationSuccessful = true;
-                        break;
-                    }
-                }
-
-                // Handle the first overview
-                if (pars.UseLongTermDriftCorrection && IsFirstSlice)
-                {
-                    DataStorage.StoreReferenceOverviewImage(overviewImage, planeInfo);
-                    pars.RegistrationSuccessful = true;
-                }
-
-                overviewImage.Dispose();
+                AbortionPoint();
             }
 
+            /// align (using autofunctions)
+            CreateNewAutofunctionJob(energyIndex, testingOpticalSettings);
+            ExecuteSubjob(currentActiveAutofuncion);
+
+            /// sync  REF set of optical settings is done at the end
+            if (energyIndex == aligning.ReferenceEnergyIndex)
+            {
+                aligning.ReferenceEnergyOpticalSettings = testingOpticalSettings;
+            }
+
+            var deltaOpticalSettings = OpticalSettingsHelper.CalculateRelative(aligning.ReferenceEnergyOpticalSettings, testingOpticalSettings);
+
+            aligning.Corrections[energyIndex] = deltaOpticalSettings;
+
+            STEP("          FinalSettings: {0}", w.TestingSettings.Info());
+
+            /// Grab after alignment  
+            if (AlignParameters.AligningType != AligningType.Fast)
+            {
+                STEP("          Grab-after-autofunctions: {0}", w.TestingSettings.Info());
+                AdornedImage ai = MicroscopeManager.Imaging.GrabImage(w.BeamType, w.TestingSettings, energyIndex, retry, w.Tile.Position.ScanRotation_Deg);
+
+                // save after alignment image
+                SaveTestingImage(ai, workTag, "b", energyIndex);
+
+                SaveFinalTestImage(ai, ev);
+            }
+
+
+            SetProgress(95); // report progress: curr_action=grab after alignment [image saved]
+
+            AbortionPoint();
+
+            STEP("  [-] Aligning Energy");
         }
+
+        private void LimitResolution()
+        {
+            var tilsetScanSetting = AlignParameters.Tileset.TilesetParameters.ScanSetForSingleTile;
+
+            if (tilsetScanSetting.Resolution.X > maxAligningResolution || tilsetScanSetting.Resolution.Y > maxAligningResolution)
+            {
+                tilsetScanSetting.Resolution.X = maxAligningResolution;
+                tilsetScanSetting.Resolution.Y = maxAligningResolution;
+            }
+        }
+
+        /// create autofunction job that will do autofocusing etc.
+        private void CreateNewAutofunctionJob(int EnergyIndex, AbsoluteOpticalSettings workOpticalSettings)
+        {
+            if (currentActiveAutofuncion != null)
+            {
+                currentActiveAutofuncion.ProgressChanged -= CurrentActiveAutofuncion_JobProgressChanged;
+            }
+
+            currentActiveAutofuncion = JobsFactory.Create<AutofunctionsJob>();
+            currentActiveAutofuncion.ProgressChanged += CurrentActiveAutofuncion_JobProgressChanged;
+
+            currentActiveAutofuncion.SetProgressPortion(10, 95); /// this controls how check of  continuous progress of alignment cycle is reported as fraction of whole tile progress calculation
+            
+            currentActiveAutofuncion.SetParameters(new AutofunctionsJobParameters(Parameters.TileLayerGuid, AlignParameters.AligningType)
+            {
+                RunsOnTileset = true,
+                EnergyIndex = EnergyIndex,
+                Autofunctions = AlignParameters.Autofunctions,
+                WorkOpticalSettings = workOpticalSettings,
+                BeamType = w.BeamType,
+                ReferenceQuad = w.Quad,
+                SelectedQuads = new List<int> { w.Quad },
+                ReferenceEnergyIndex = AlignParameters.Tileset.EnergySettings.ReferenceEnergyIndex,
+                TilesetName = AlignParameters.Tileset.TilesetParameters.Name,
+                TilesetResolution = new Pair<int>(AlignParameters.Tileset.TilesetParameters.ScanSetForSingleTile.Resolution.X, AlignParameters.Tileset.TilesetParameters.ScanSetForSingleTile.Resolution.Y),
+                AcquisitionPosition = w.Tile.Position,
+                CurrentPhysicalPlane = AlignParameters.CurrentPhysicalPlane
+            });
+        }
+
+        private void CurrentActiveAutofuncion_JobProgressChanged(object sender, double progress_0_100)
+        {
+            SetProgress(currentActiveAutofuncion.ProgressForParent);
+        }
+        #region AuxiliaryFunctions
+
+        /// <param name="postFix">zero or more occurences in the aligning test image's name</param>
+        public void SaveTestingImage(AdornedImage testingImage, string prefix, string postFix, int energyIndex)
+        {
+            var dir = GetDirectoryForAligning();
+            var fileName = DataStorageSettings.GetAligningImageFilename(prefix, energyIndex, postFix);
+
+            global::Common.SimpleImageProcessing.ImageIO.Save(testingImage, Path.Combine(dir, fileName));
+        }
+
+        private string GetDirectoryForAligning()
+        {
+            return DataStorageSettings.GetTilesetAligningDataPath(AlignParameters.Tileset.Guid, AlignParameters.AligningType, AlignParameters.CurrentPhysicalPlane);
+        }
+
+
+        private void SendSettingsForEnergyBackToMaps(EnergySettings Aligning, int EnergyIndex, Dictionary<AutoFunctionInfo, AutofunctionResult> AFresults)
+        {
+            var settings = OpticalSettingsHelper.CalculateAbsolute(Aligning.Corrections[EnergyIndex], Aligning.ReferenceEnergyOpticalSettings);
+
+            SemParametersSynchronizer.UpdateEnergySettings(Parameters.TileLayerGuid, EnergyIndex, settings, AFresults, Aligning.OnlySelected);
+        }
+
+
+
+        private AbsoluteOpticalSettings CalculateStartingPointForAligning(RelativeOpticalSettings delta, AbsoluteOpticalSettings basePoint)
+        {
+            var res = new AbsoluteOpticalSettings();
+
+            if (basePoint == null) throw new Exception("basepoint must not be null");
+
+            if (delta == null) delta = new RelativeOpticalSettings();
+
+            res.SourceTilt = SafeAdd(basePoint.SourceTilt, delta.SourceTilt);
+            res.Contrast = SafeAdd(basePoint.Contrast, delta.Contrast);
+            res.Brightness = SafeAdd(basePoint.Brightness, delta.Brightness);
+            res.WD = SafeAdd(basePoint.WD, delta.WD);
+            res.LensAlign = SafeAdd(basePoint.LensAlign, delta.LensAlign);
+            res.StigmatorCenteringX = SafeAdd(basePoint.StigmatorCenteringX, delta.StigmatorCenteringX);
+            res.StigmatorCenteringY = SafeAdd(basePoint.StigmatorCenteringY, delta.StigmatorCenteringY);
+            res.Stigmator = SafeAdd(basePoint.Stigmator, delta.Stigmator);
+            res.ImageShift = basePoint.ImageShift + delta.ImageShift;
+
+            return res;
+        }
+
+        private double? SafeAdd(double? inputbase, double? input2)
+        {
+            if (inputbase == null && input2 == null) return null;
+
+            if (input2 == null) return inputbase.Value;
+
+            return inputbase + input2;
+        }
+
+        private Pair<double> SafeAdd(Pair<double> inputbase, Pair<double> input2)
+        {
+            if (inputbase == null && input2 == null) return null;
+
+            if (input2 == null && inputbase != null) return new Pair<double>(inputbase.X, inputbase.Y);
+
+            if (inputbase == null && input2 != null) return new Pair<double>(input2.X, input2.Y);
+
+            return new Pair<double>(inputbase.X + input2.X, inputbase.Y + input2.Y);
+        }
+
+        private void FillMissingColumnSettingFromMicroscope(AbsoluteOpticalSettings opt)
+        {
+            var valuesFromMicroscope = AcquisitionManager.ReadOpticalSettingsFromMicroscope(opt.ImageShift ?? new BeamShiftXYCorrection(0, 0), w.Quad, w.BeamType);
+
+            if (opt.Contrast == null) opt.Contrast = valuesFromMicroscope.Contrast;
+            if (opt.Brightness == null) opt.Brightness = valuesFromMicroscope.Brightness;
+            if (opt.WD == null) opt.WD = valuesFromMicroscope.WD;
+            if (opt.SourceTilt == null) opt.SourceTilt = valuesFromMicroscope.SourceTilt;
+            if (opt.LensAlign == null) opt.LensAlign = valuesFromMicroscope.LensAlign;
+            if (opt.StigmatorCenteringX == null) opt.StigmatorCenteringX = valuesFromMicroscope.StigmatorCenteringX;
+            if (opt.StigmatorCenteringY == null) opt.StigmatorCenteringY = valuesFromMicroscope.StigmatorCenteringY;
+            if (opt.Stigmator == null) opt.Stigmator = valuesFromMicroscope.Stigmator;
+            if (opt.ImageShift == null) opt.ImageShift = valuesFromMicroscope.ImageShift;
+        }
+
+        private void SaveFinalTestImage(AdornedImage testingImage, double Energy)
+        {
+            var dir = GetDirectoryForTestAfterAligning();
+            DirUtils.CreateDirectoryForPathIfNeeded(dir);
+
+            var fileName = DataStorageSettings.GetAligningFinalImageFilename(Energy);
+
+            global::Common.SimpleImageProcessing.ImageIO.Save(testingImage, Path.Combine(dir, fileName));
+        }
+
+        private string GetDirectoryForTestAfterAligning()
+        {
+            return DataStorageSettings.GetTilesetSubDirPath(Parameters.TileLayerGuid, TilesetSubDirs.AligningAnalysis, VsVersion.v1);
+        }
+
+        protected override void AfterExecution()
+        {
+            base.AfterExecution();
+
+            PublicStates.S.AligningOfSingleEnergyIsRunning.Set(false);
+        }
+        #endregion
+
 
     }
 }
