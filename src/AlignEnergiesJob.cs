@@ -129,7 +129,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
         {
             base.Cleanup();
             MicroscopeManager.Stage.ClearBeamPositionCorrection();
-            ((ISemStage)MicroscopeManager.Stage).ClearMechanicalPositionCorrection();
+            MicroscopeManager.Stage.ClearMechanicalPositionCorrection();
             SemParametersSynchronizer.NotifyStateToUI(SemPluginState.Idle);
         }
 

@@ -44,7 +44,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
         {
             Job job = null;
 
-            if ((jobParameters) is NavcamJobParameters)
+            if (jobParameters is NavcamJobParameters)
             {
                 job = new NavcamJob();
                 ((NavcamJob)job).SetParameters(jobParameters as NavcamJobParameters);
@@ -102,8 +102,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
             }
             else
             {
-                var tileLayer = this.semProjectHelper.FindTilelayer(
-                    (ijobpars as SemTilelayerAcquisitionJobParameters).TileLayerGuid);
+                var tileLayer = this.semProjectHelper.FindTilelayer(ijobpars.TileLayerGuid);
                 var tilesetParameters = this.semProjectHelper.GetTilesetParameters(tileLayer);
 
                 tilesetParameters.HfwCorrectionMultiplier =

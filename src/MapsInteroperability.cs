@@ -57,22 +57,22 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
 		public IDialogService DialogService
 		{
-			get { return this.mapsDialogService as IDialogService; }
+			get { return this.mapsDialogService; }
 		}
 
 		public IDispatcherService MapsDispatcherService
 		{
-			get { return this.mapsDispatcherService as IDispatcherService; }
+			get { return this.mapsDispatcherService; }
 		}
 
 		public IImageDataService MapsImageDataService
 		{
-			get { return this.mapsImageDataService as IImageDataService; }
+			get { return this.mapsImageDataService; }
 		}
 
 		public IMenuPopulationService MenuService
 		{
-			get { return this.mapsMenuService as IMenuPopulationService; }
+			get { return this.mapsMenuService; }
 		}
 
 		public IJobDirector JobDirector

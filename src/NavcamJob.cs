@@ -71,7 +71,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
                 MicroscopeManager.Stage.EnsureSightPosition(BeamType.IR);
                 MicroscopeManager.Imaging.AttachDetector(BeamType.IR, DetectorType.NavCam, pars.Quad);
-                var image = (AdornedImage)MicroscopeManager.Imaging.GrabImage(BeamType.IR, settings, pars.Quad);
+                var image = MicroscopeManager.Imaging.GrabImage(BeamType.IR, settings, pars.Quad);
                 var mapimagelocation = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".tif");
                 if (File.Exists(mapimagelocation))
                 {

@@ -78,7 +78,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
 					var testingImage = MicroscopeManager.Imaging.GrabImage(beamType, tileSettingsCoarse,
 						pars.EnergyIndex, referenceQuadIndex);
-					if (((ISemAppSettings)SemJobHelper.SemSettingsService.Settings).Stabilization.SaveTestingImages)
+					if (SemJobHelper.SemSettingsService.Settings.Stabilization.SaveTestingImages)
 						DataStorage.StoreTestingTileImage(testingImage, tileInfo);
 
 					for (var i = 0; i < stabilizationSettings.ImagesToTryRegisterBackwards; i++)

@@ -149,7 +149,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
                     if (image != null || energyIndex == A.ReferenceEnergyIndex)
                     {
                         STEP("          Grab-position-testing-image: {0}", tileSettingsCoarse.Info());
-                        testingImage = (AdornedImage)MicroscopeManager.Imaging.GrabImage(w.BeamType, tileSettingsCoarse, energyIndex, q, w.Tile.Position.ScanRotation_Deg);
+                        testingImage = MicroscopeManager.Imaging.GrabImage(w.BeamType, tileSettingsCoarse, energyIndex, q, w.Tile.Position.ScanRotation_Deg);
                         DataStorage.StoreAligningImage(testingImage, "testGrab", pars.Tileset.TilesetParameters.Name, energyIndex);
                     }
 
@@ -175,7 +175,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
                     AqSetting resolutionLimitedTestingSettings = LimitResolution(w.TestingSettings, maxIllustrationImageResolution);
 
                     STEP("          Grab-final-testing-image: {0}", resolutionLimitedTestingSettings.Info());
-                    AdornedImage ai = (AdornedImage)MicroscopeManager.Imaging.GrabImage(w.BeamType, resolutionLimitedTestingSettings, energyIndex, q, w.Tile.Position.ScanRotation_Deg);
+                    AdornedImage ai = MicroscopeManager.Imaging.GrabImage(w.BeamType, resolutionLimitedTestingSettings, energyIndex, q, w.Tile.Position.ScanRotation_Deg);
                     SaveFinalTestImage(ai, energy);
                 }
 

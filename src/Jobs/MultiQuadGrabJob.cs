@@ -302,9 +302,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs
                 if (plane < 0) //Energy was none, this can happen when cut within the acquire is defined and the spectrum energy is "none"
                     plane = defaultPlane;
             }
-            double depth = ((global::Plugin.SEM.Interfaces.DataStructures.PlaneInfo)tileInfo).EnergyInfo.Depth ?? 0;
-            SemParametersSynchronizer.SendImageToMapsAndSetVizualizationPlane(((global::Plugin.SEM.Interfaces.DataStructures.PlaneInfo)tileInfo).TilesetGuid, finalImageLocation,
-                tileInfo.TileIndex, plane, channelIndex, ((global::Plugin.SEM.Interfaces.DataStructures.PlaneInfo)tileInfo).CutIndex, depth,
+            double depth = tileInfo.EnergyInfo.Depth ?? 0;
+            SemParametersSynchronizer.SendImageToMapsAndSetVizualizationPlane(tileInfo.TilesetGuid, finalImageLocation,
+                tileInfo.TileIndex, plane, channelIndex, tileInfo.CutIndex, depth,
                 tileInfo.EnergyInfo.EnergyIndex, numOfEnergies, subRect, true, focusPlane);
 
             Log.Trace(this, $"[-] send image to maps");
