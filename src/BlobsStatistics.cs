@@ -8,7 +8,6 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
         private BlobsStatistics()
         {
             MaximalBlob = null;
-            MaximalBlob = null;
             Max_BlobSize = 0;
             Min_BlobSize = 0;
             Avg_BlobSize = 0;

@@ -309,15 +309,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
         private string GetLastClearImageInfoFilePath(Tileset ts)
         {
             string imdir = GetTilesetDebrisDirectory(ts);
-            string imPathInfo = Path.Combine(imdir, DataStorageSettings.Debris.LastClearImageInfo);
-            return imPathInfo;
+            return Path.Combine(imdir, DataStorageSettings.Debris.LastClearImageInfo);
         }
         global::Common.SimpleImageProcessing.MetaData ReadMetadataFromFile(string filepath)
         {
             try
             {
-                var met = global::Common.SimpleImageProcessing.MetaData.CreateFromStringINI(File.ReadAllText(filepath));
-                return met;
+                return global::Common.SimpleImageProcessing.MetaData.CreateFromStringINI(File.ReadAllText(filepath));
             }
             catch (Exception) { Log.Warning(this, "Can't read information from file " + filepath); }
             return new global::Common.SimpleImageProcessing.MetaData();

@@ -43,11 +43,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
         public static EnergyLevel[] CreateEnergyLevels(IEnumerable<ISemMeaEnergyLevel> energyLevels)
         {
-            var tmp =
-                from x in energyLevels
-                select new EnergyLevel(x.BeamHighVoltage?.RawValue, x.Depth?.RawValue);
-
-            return tmp.ToArray();
+            return (from x in energyLevels
+                    select new EnergyLevel(x.BeamHighVoltage?.RawValue, x.Depth?.RawValue)).ToArray();
         }
 
         public static void ExtractCorrectionsFromMeaSettings(this EnergySettings energySettings, double scanRotation_deg, IEnumerable<ISemMeaEnergyLevel> energyLevels, bool useAlignments)

@@ -47,9 +47,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
             string info = "";
             for (int i = 0; i < EnergyLevels.Length; i++ )
             {
-                var idx = i;
-                var energyLevel = EnergyLevels[idx];
-                var inf = string.Format("{0:0} [{1}]", energyLevel.HV, idx);
+                var energyLevel = EnergyLevels[i];
+                var inf = string.Format("{0:0} [{1}]", energyLevel.HV, i);
                 if (i == ReferenceEnergyIndex)
                 {
                     inf += "(ref.)";

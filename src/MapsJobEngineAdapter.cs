@@ -286,10 +286,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM
                 PublicStates.S.SBFIJob_IsRunning.Set(sbfiJob.State == JobState.Starting || sbfiJob.State == JobState.Running);
                 PublicStates.S.SBFIJob_IsStopping.Set(sbfiJob.State == JobState.Stopping);
                 PublicStates.S.SBFIJob_StopType.Set(this.GetStopTypeFromSbfiJob(sbfiJob));
-                SbfiJob job = (SbfiJob)sender;
-                if (job.Result != null && state == JobState.Stopping && job.Result.Status == JobResultsEnum.OK)
+                if (sbfiJob.Result != null && state == JobState.Stopping && sbfiJob.Result.Status == JobResultsEnum.OK)
                 {
-                    SbfiJobResultInfo jobInfo = (SbfiJobResultInfo)job.Result.Info;
+                    SbfiJobResultInfo jobInfo = (SbfiJobResultInfo)sbfiJob.Result.Info;
                     this.semParametersSynchronizer.OnSBFIJobStopped(jobInfo.StoppedByUser);
                 }
             }

@@ -216,11 +216,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs
                     imageList.AddRange(MicroscopeManager.SalMicroscope.Imaging.GrabImage(grabSettings, dataSource).Values);
                 }
 
-                bool tooBigImageTest = (imageList.First().Image.Size.Width <= 8192)
-                    ? imageList.First().Image.Size.Width > 8192
-                    : imageList.First().Image.Size.Width > 8192;
-                
-                bool tooBigImage = tooBigImageTest;
+                bool tooBigImage = imageList.First().Image.Size.Width > 8192;
 
                 CreateAndStoreMiniImage(imageList.First(), parameters.TileInfo, 0);
 
