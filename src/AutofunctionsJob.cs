@@ -251,8 +251,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
                 if (info.ClassName == AutofunctionsHelper.positionAlignmentInfo.ClassName)
                 {
-                    var pairs = af.Settings as IPositionAlignmentSettings;
-                    workOpticalSettings.ImageShift = pairs.InitialCorrection;
+                    var positionAlignmentSettings = af.Settings as IPositionAlignmentSettings;
+                    workOpticalSettings.ImageShift = positionAlignmentSettings.InitialCorrection;
                 }
 
                 // Read optical settings (after autofunction run)

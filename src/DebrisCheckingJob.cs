@@ -102,9 +102,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
                 AdornedImage adornedImageFromSBFIJob = MicroscopeManager.Imaging.GrabImageAdvanced(beamType, aqsetting, energyIndex, quadIndex, Tileset.CenterPosition.ScanRotation_Deg);
 
                 PauseResumeAbortPoint();
-                string pwtest = GetImageForDebrisAnalysisPath(Tileset);
-                DirUtils.CreateDirectoryForPathIfNeeded(pwtest);
-                global::Common.SimpleImageProcessing.ImageIO.Save(adornedImageFromSBFIJob, pwtest);
+                string imagePath = GetImageForDebrisAnalysisPath(Tileset);
+                DirUtils.CreateDirectoryForPathIfNeeded(imagePath);
+                global::Common.SimpleImageProcessing.ImageIO.Save(adornedImageFromSBFIJob, imagePath);
                 PauseResumeAbortPoint();
                 global::Common.SimpleImageProcessing.Img imActual = GetImageForDebrisAnalysis(Tileset);
                 global::Common.SimpleImageProcessing.Img imReference = GetReferenceImageWithoutDebris(Tileset);

@@ -205,9 +205,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM
                 return;
             }
 
-            this.currentJob.StateChanged += this.CurrentJobAdapterJobAdapterStateChanged;
+            this.currentJob.StateChanged += this.CurrentJobAdapter_StateChanged;
 
-            this.currentJob.ProgressChanged += this.CurrentJobAdapterJobAdapterProgress;
+            this.currentJob.ProgressChanged += this.CurrentJobAdapter_ProgressChanged;
 
             this.currentJob.ActivityChanged += this.CurrentJobAdapter_CurrentActivityDescriptionChanged;
         }
@@ -219,8 +219,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM
                 return;
             }
 
-            this.currentJob.StateChanged -= this.CurrentJobAdapterJobAdapterStateChanged;
-            this.currentJob.ProgressChanged -= this.CurrentJobAdapterJobAdapterProgress;
+            this.currentJob.StateChanged -= this.CurrentJobAdapter_StateChanged;
+            this.currentJob.ProgressChanged -= this.CurrentJobAdapter_ProgressChanged;
             this.currentJob.ActivityChanged -= this.CurrentJobAdapter_CurrentActivityDescriptionChanged;
             this.currentJob = null;
         }
@@ -240,7 +240,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM
             }
         }
 
-        private void CurrentJobAdapterJobAdapterProgress(object sender, double progress_0_100)
+        private void CurrentJobAdapter_ProgressChanged(object sender, double progress_0_100)
         {
             EventHandler handler = this.ProgressChanged;
 
@@ -270,7 +270,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM
             }
         }
 
-        private void CurrentJobAdapterJobAdapterStateChanged(object sender, JobState state)
+        private void CurrentJobAdapter_StateChanged(object sender, JobState state)
         {
             if (state == JobState.Running)
             {

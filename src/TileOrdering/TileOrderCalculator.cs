@@ -121,8 +121,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.TileOrdering
         {
             int xstart = 0;
             int ystart = 0;
-            int xSubtractor = nColumns;
-            int ySubtractor = nRows;
+            int xEnd = nColumns;
+            int yEnd = nRows;
             var indices = new List<Point>();
             
             int xcurrent = 1;
@@ -147,13 +147,13 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.TileOrdering
             }
 
             indices.Add(new Point(xcurrent, ycurrent));
-            int sodp = 1;
+            int sideLength = 1;
 
             while (indices.Count < (nRows * nColumns))
             {
-                for (int i = 0; i < sodp; i++)
+                for (int i = 0; i < sideLength; i++)
                 {
-                    if (xcurrent + 1 == xSubtractor)
+                    if (xcurrent + 1 == xEnd)
                     {
                         break;
                     }
@@ -163,9 +163,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.TileOrdering
                     if (!indices.Contains(tile))
                         indices.Add(tile);
                 }
-                for (int i = 0; i < sodp; i++)
+                for (int i = 0; i < sideLength; i++)
                 {
-                    if (ycurrent + 1 == ySubtractor)
+                    if (ycurrent + 1 == yEnd)
                     {
                         break;
                     }
@@ -175,9 +175,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.TileOrdering
                         indices.Add(tile);
                 }
 
-                sodp += 1;
+                sideLength += 1;
 
-                for (int i = 0; i < sodp; i++)
+                for (int i = 0; i < sideLength; i++)
                 {
                     if (xcurrent - 1 < xstart)
                     {
@@ -189,7 +189,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.TileOrdering
                         indices.Add(tile);
                 }
 
-                for (int i = 0; i < sodp; i++)
+                for (int i = 0; i < sideLength; i++)
                 {
                     if (ycurrent - 1 < ystart)
                     {
@@ -201,7 +201,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.TileOrdering
                         indices.Add(tile);
                 }
 
-                sodp += 1;
+                sideLength += 1;
             }
             return indices;
         }
