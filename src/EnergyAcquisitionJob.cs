@@ -260,7 +260,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
         protected void MoveToTileWithOrWithoutCorrection(AcquisitionPosition position, Tileset tileset)
         {
-            SetActivityDescription(string.Format("Moving to {0} with energy correction {1} applied {2}",
+            SetActivityDescription("{0}", string.Format("Moving to {0} with energy correction {1} applied {2}",
                 position, pars.OpticalSettings.ImageShift, pars.UseInitialCorrection)
                 + string.Format(" and long term correction {0} applied {1}.",
                                 tileset.LongTermCorrection, pars.UseLongTermDriftCorrection));
@@ -338,7 +338,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
         private void ExternalAction_CurrentActivityDescriptionChanged(object sender, string e)
         {
-            SetActivityDescription(e);
+            SetActivityDescription("{0}", e);
         }
 
     }

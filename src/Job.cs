@@ -477,7 +477,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
         private void Subjob_ActivityChanged(object sender, string e)
         {
-            SetActivityDescriptionInternal(false, ((Job)sender).ActivityDescription);
+            SetActivityDescriptionInternal(false, "{0}", ((Job)sender).ActivityDescription);
         }
 
         private void RemoveSubJobFromRunningSubJobsList(Job subjob)

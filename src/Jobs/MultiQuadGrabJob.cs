@@ -449,7 +449,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs
 
         private void ExternalAction_CurrentActivityDescriptionChanged(object sender, string e)
         {
-            SetActivityDescription(e);
+            SetActivityDescription("{0}", e);
         }
 
         /// <summary>
