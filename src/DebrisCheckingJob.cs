@@ -228,7 +228,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
             {
                 SetActivityDescription("Turning beam on...");
 
-                MicroscopeManager.TurnBeam(epars.OtherSettings.BeamType, true);
+                MicroscopeManager.TurnBeam(beamType, true);
             }
 
         }
