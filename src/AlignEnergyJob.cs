@@ -292,6 +292,8 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
             if (input2 == null) return inputbase.Value;
 
+            if (inputbase == null) return input2.Value;
+
             return inputbase + input2;
         }
 
