@@ -185,7 +185,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
         private void FillAcquisitionParameters(EnergyAcquisitionJobParameters acqusitionParameters, EnergyAcquisitionJob acquisitionJob, Tileset tileset, int acquiredEnergy, int energyIndex)
         {
 
-            double energyPart = 100 / (tileset.EnergySettings.EnergyLevels.Length != 0 ? tileset.EnergySettings.EnergyLevels.Length : 1);
+            double energyPart = 100.0 / (tileset.EnergySettings.EnergyLevels.Length != 0 ? tileset.EnergySettings.EnergyLevels.Length : 1);
 
             acqusitionParameters.FromTileset(tileset, energyIndex, AcquisitionParameters.Autofunctions);
 
