@@ -76,7 +76,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 				{
 					SetActivityDescription("Stabilizing...");
 
-					var testingImage = MicroscopeManager.Imaging.GrabImage(beamType, tileSettingsCoarse,
+					using var testingImage = MicroscopeManager.Imaging.GrabImage(beamType, tileSettingsCoarse,
 						pars.EnergyIndex, referenceQuadIndex);
 					if (SemJobHelper.SemSettingsService.Settings.Stabilization.SaveTestingImages)
 						DataStorage.StoreTestingTileImage(testingImage, tileInfo);
@@ -125,8 +125,6 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 							break;
 						}
 					}
-
-					testingImage.Dispose();
 
 					progress += stabilizationPortion;
 					SetProgress(progress);

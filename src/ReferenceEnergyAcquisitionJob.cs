@@ -159,7 +159,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
                         SetActivityDescription("Grabbing reference image...");
 
                         var settings = tileSettingsCoarse;
-                        var referenceImage = MicroscopeManager.Imaging.GrabImage(beamType, settings, pars.EnergyIndex, referenceQuadIndex);
+                        using var referenceImage = MicroscopeManager.Imaging.GrabImage(beamType, settings, pars.EnergyIndex, referenceQuadIndex);
 
                         if (SemJobHelper.SemSettingsService.Settings.Stabilization.SaveTestingImages)
                         {
@@ -211,7 +211,6 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
                         AbortionPoint();
                         DataStorage.StoreReferenceTileImage(referenceImage, tileInfo);
-                        referenceImage.Dispose();
                     }
 
                     AbortionPoint();
@@ -367,7 +366,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
                 SetActivityDescription("Stabilizing...");
 
                 PlaneInfo planeInfo = tileset.ToPlaneInfo(energyLevel, pars.EnergyIndex, indexOfPhysicalPlane);
-                var overviewImage = MicroscopeManager.Imaging.GrabImageAdvanced(beamType, overviewSettings, pars.EnergyIndex, referenceQuadIndex);
+                using var overviewImage = MicroscopeManager.Imaging.GrabImageAdvanced(beamType, overviewSettings, pars.EnergyIndex, referenceQuadIndex);
 
                 if (SemJobHelper.SemSettingsService.Settings.Stabilization.SaveTestingImages)
                 {
@@ -435,8 +434,6 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
                     DataStorage.StoreReferenceOverviewImage(overviewImage, planeInfo);
                     pars.RegistrationSuccessful = true;
                 }
-
-                overviewImage.Dispose();
             }
 
         }
