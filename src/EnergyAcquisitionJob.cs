@@ -176,7 +176,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
         {
             Maps.LoggingService.Log.Trace(this, $"Setting energy to: {hv:0} [V]");
             MicroscopeManager.SetBeamHighVoltage(beamType, hv);
-            if (pars.OpticalSettings != null)
+            if (opticalSettings != null)
                 AcquisitionManager.SetSemEnergyLevelOpticalSettings(opticalSettings, beamType, referenceQuadIndex);
         }
 
