@@ -296,6 +296,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
             {
                 this.connectionError = true;
                 Maps.LoggingService.Log.Error(this,"Cannot retrieve tilt values from stage.", ex);
+                UpdateState();
             }
 
         }
