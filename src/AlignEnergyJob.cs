@@ -200,8 +200,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
             if (tilsetScanSetting.Resolution.X > maxAligningResolution || tilsetScanSetting.Resolution.Y > maxAligningResolution)
             {
-                tilsetScanSetting.Resolution.X = maxAligningResolution;
-                tilsetScanSetting.Resolution.Y = maxAligningResolution;
+                var largerSide = Math.Max(tilsetScanSetting.Resolution.X, tilsetScanSetting.Resolution.Y);
+                tilsetScanSetting.Resolution.X = tilsetScanSetting.Resolution.X * maxAligningResolution / largerSide;
+                tilsetScanSetting.Resolution.Y = tilsetScanSetting.Resolution.Y * maxAligningResolution / largerSide;
             }
         }
 

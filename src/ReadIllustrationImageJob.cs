@@ -190,8 +190,9 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
             if (tmp.Resolution.X > maxResolution || tmp.Resolution.Y > maxResolution)
             {
-                tmp.Resolution.X = maxResolution;
-                tmp.Resolution.Y = maxResolution;
+                var largerSide = Math.Max(tmp.Resolution.X, tmp.Resolution.Y);
+                tmp.Resolution.X = tmp.Resolution.X * maxResolution / largerSide;
+                tmp.Resolution.Y = tmp.Resolution.Y * maxResolution / largerSide;
             }
 
             return tmp;
