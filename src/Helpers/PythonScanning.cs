@@ -199,7 +199,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Helpers
                 process.WaitForExit();
                 Log.Info(typeof(PythonScanning),
                     string.Format("Script finished with exit code {0}", process.ExitCode));
-                return true;
+                return process.ExitCode == 0;
             }
             catch (Exception ex)
             {
