@@ -57,11 +57,12 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA
 
         protected override void OnAbort()
         {
-            if (currentActiveAutofuncion == null)
+            var autofunction = currentActiveAutofuncion;
+            if (autofunction == null)
             {
                 return;
             }
-            currentActiveAutofuncion.Abort();
+            autofunction.Abort();
             currentActiveAutofuncion = null;
         }
 
