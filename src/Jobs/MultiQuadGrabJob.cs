@@ -85,6 +85,7 @@ namespace Rendario.Applications.Perseus.Plugin.SEM.MEA.Jobs
                         if (externalAcquisitions.Count > 0)
                         {
                             PerformExternalAcquisitions(externalAcquisitions, parameters.TileInfo, imageList);
+                            imageList.ForEach(image => image?.Dispose());
                         }
                         else
                         {
